@@ -297,6 +297,7 @@ namespace GPSParser
 
         /// <summary>
         /// Changes the caller's array in place: every byte above 127 becomes 0x0D before decoding.
+        /// Decoding ends at the first zero byte, as NETMF's decoder does with zero-padded fields.
         /// Returns null if decoding throws.
         /// </summary>
         public static char[] GetChars(byte[] bytes)
@@ -306,7 +307,8 @@ namespace GPSParser
                     bytes[i] = Nonprintreplacement;
             try
             {
-                return Encoding.UTF8.GetChars(bytes);
+                int end = Array.IndexOf(bytes, nullByte);
+                return Encoding.UTF8.GetChars(bytes, 0, end < 0 ? bytes.Length : end);
             }
             catch { return null; }
         }

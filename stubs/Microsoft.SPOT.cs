@@ -1,0 +1,36 @@
+// Stand-in for the NETMF core (Microsoft.SPOT): Debug output to standard output, NETMF's own
+// EventArgs, and ResourceUtility over a ResourceManager.
+using System;
+using System.Resources;
+
+namespace Microsoft.SPOT
+{
+    public static class Debug
+    {
+        private static readonly object printLock = new object();
+
+        public static void Print(string text)
+        {
+            lock (printLock) Console.Out.WriteLine(text);
+        }
+
+        public static uint GC(bool force)
+        {
+            if (force) System.GC.Collect();
+            return (uint)Math.Min(uint.MaxValue, Math.Max(0, System.GC.GetTotalMemory(false)));
+        }
+    }
+
+    public class EventArgs : System.EventArgs
+    {
+    }
+
+    public static class ResourceUtility
+    {
+        // NETMF looks a resource up by the enum's number; a desktop ResourceManager by name.
+        public static object GetObject(ResourceManager manager, Enum id)
+        {
+            return manager.GetObject(id.ToString());
+        }
+    }
+}
