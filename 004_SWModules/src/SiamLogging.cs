@@ -24,6 +24,11 @@ namespace SWModules
     Elmo,
     Unknown,
     Error,
+    IModemChannel,
+    ELMO_TWITTER,
+    Record,
+    RAW_BINARY,
+    RADIOMETER_MESSAGE,
   }
 
   public enum CPFStates : ushort
@@ -48,10 +53,33 @@ namespace SWModules
     startCP = 15,
     recovery = 16,
     exit = 17,
+    Fault = 18,
+    SurfaceOps = 19,
+    Exiting = 20,
+    SAFE = 21,
+    EndMission = 22,
+    SampleCp = 23,
+    AscendBB = 24,
+    DescendBB = 25,
+    AscendPumpOn = 26,
+    CPFlush = 27,
+    DescendToDepth = 28,
+    OnSurface = 29,
+    DescendLowPowerBB = 30,
+    WhereTheHellAmI = 31,
+    SampleOw = 32,
+    DescendToWaitPingDepth = 33,
+    AscendToCPDepth = 34,
+    Idle = 35,
+    anchorPt_holdPosition = 36,
+    parkPt_holdPosition = 37,
+    ascending_timed = 38,
+    descending_timed = 39,
+    airCal = 40,
     /// <summary>
-    /// Counts the states and stays last, one past exit.
+    /// Counts the states and stays last, one past the last state.
     /// </summary>
-    cpfStatesLength = 18,
+    cpfStatesLength = 41,
   }
 
   public delegate void ProcessMessage(QRecord qRecord);

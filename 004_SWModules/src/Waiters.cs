@@ -14,5 +14,9 @@ namespace SWModules
     /// </summary>
     NotWaiting = -2, // 0xFFFFFFFE
     TimedOut = -1, // 0xFFFFFFFF
+    Start = 2,
+    Pending = 3,
+    Success = 4,
+    Fail = -3,
   }
 }
