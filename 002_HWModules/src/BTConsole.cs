@@ -51,7 +51,7 @@ namespace HWModules {
         }
         #region Descend Table Properties
 
-        public PressureTable DescendTable { get; set; }
+        public PressureTable DescendTable;
 
         static StringBuilder sbTemp = new StringBuilder(2048);
         #endregion

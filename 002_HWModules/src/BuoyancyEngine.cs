@@ -166,7 +166,7 @@ namespace HWModules
             stopMotor();
             closeMV();
             bellowsPosition = double.NaN;
-            mb.EnableChannelPower(MotherBoard.ChannelNames.MissionBoardBuoyancyPistonSE);
+            mb.EnableChannelPower(MotherBoard.ChannelNames.PositionSensorChannel);
             EngrLogger.writeToColumns("BE::init: Getting bellows position 5X");
             // Five reads 500 ms apart are logged. Only the last one stays in bellowsPosition.
             for ( int i = 0; i < 5; i++) {

@@ -305,9 +305,10 @@ namespace HWModules
                             // ignored.
                             for (int valueNum = 0; valueNum < lastValueIndex; valueNum += 2)
                             {
-                                // The column number is taken by an int unbox. A non-int value in
-                                // an even position throws, and the inner catch then replaces the
-                                // whole record with a dated error note.
+                                // The column number is taken by an int unbox (an int-based enum
+                                // unboxes too). Any other value in an even position throws, and
+                                // the inner catch then replaces the whole record with a dated
+                                // error note.
                                 if ((int)values[valueNum] == columnNum)
                                 {
                                     if (columnNum == 0) // time in two pieces
@@ -458,8 +459,8 @@ namespace HWModules
             sbTemp.Clear().Append("Volume Total Size:     ");
             sbTemp.Append(sdVol.TotalSize.ToString());
             // This passes two values, an enum and a StringBuilder, so they are handled as a
-            // column/data pair. An enum boxed to an object cannot be unboxed to int, so the cast
-            // throws and the line is logged as the column error note.
+            // column/data pair: the boxed enum unboxes to its int column number and the text goes
+            // into the Notes column.
             writeToColumns(EngrLiterals.ColumnNums.Notes, sbTemp);
 
             sbTemp.Clear().Append("Volume Free Space:     ");

@@ -1,7 +1,6 @@
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 using SWModules;
-using GHI.Hardware;
 using System.IO.Ports;
 namespace HWModules
 {

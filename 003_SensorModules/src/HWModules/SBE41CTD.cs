@@ -617,18 +617,18 @@ namespace HWModules
                 int writeTimeout,
                 bool useSTX, byte STX)
         {
-            IOPort = new NativeUART(id: id,
-                                    qrt: QRecordType.Record,
-                                    processMethod: processMessage,
-                                    port: portName,
-                                    baud: baudRate,
-                                    pty: parity,
-                                    db: dataBits,
-                                    sb: stopBits,
-                                    rt: readTimeout,
-                                    wt: writeTimeout,
-                                    useStx: useSTX,
-                                    stxByte: STX);
+            IOPort = new NativeUART(id,
+                                    QRecordType.Record,
+                                    processMessage,
+                                    portName,
+                                    baudRate,
+                                    parity,
+                                    dataBits,
+                                    stopBits,
+                                    readTimeout,
+                                    writeTimeout,
+                                    useSTX,
+                                    STX);
             IOPort.Open();
             IOPort.DiscardInBuffer();
             IOPort.DiscardOutBuffer();
@@ -711,7 +711,7 @@ namespace HWModules
         {
             EngrLogger.Comment("Powering Up CTD");
             MotherBoard mb = MotherBoard.Instance;
-            mb.EnableChannelPower(MotherBoard.ChannelNames.CTD);
+            mb.EnableChannelPower(MotherBoard.ChannelNames.CTDChannel);
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace HWModules
         {
             EngrLogger.Comment("Powering Down CTD");
             MotherBoard mb = MotherBoard.Instance;
-            mb.DisableChannelPower(MotherBoard.ChannelNames.CTD);
+            mb.DisableChannelPower(MotherBoard.ChannelNames.CTDChannel);
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace HWModules
         public void powerUp()
         {
             EngrLogger.writeToColumns("Powering up GPS");
-            motherboard.EnableChannelPower(MotherBoard.ChannelNames.ChGPS);
+            motherboard.EnableChannelPower(MotherBoard.ChannelNames.GPSChannel);
             gpsPowerupTime = DateTime.Now; 
         }//end powerUp method
 
@@ -84,7 +84,7 @@ namespace HWModules
         public void powerDown()
         {
             EngrLogger.writeToColumns("Powering down GPS");
-            motherboard.DisableChannelPower(MotherBoard.ChannelNames.ChGPS);
+            motherboard.DisableChannelPower(MotherBoard.ChannelNames.GPSChannel);
         }//end powerDown method
 
         static readonly byte[] commandPUBX04 = System.Text.Encoding.UTF8.GetBytes("$PUBX,04*37" + "\r\n");

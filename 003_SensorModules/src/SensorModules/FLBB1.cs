@@ -106,7 +106,7 @@ namespace SensorModules
         {
             EngrLogger.writeToColumns("Powering up FLBB");
             
-            motherboard.EnableChannelPower(MotherBoard.ChannelNames.F);
+            motherboard.EnableChannelPower(MotherBoard.ChannelNames.FLBBChannel);
             
             // The pause gives the sensor time to start after power is switched on and before init
             // sends it commands.
@@ -129,7 +129,7 @@ namespace SensorModules
         {
             EngrLogger.writeToColumns("Powering down FLBB");
             
-            motherboard.DisableChannelPower(MotherBoard.ChannelNames.F);
+            motherboard.DisableChannelPower(MotherBoard.ChannelNames.FLBBChannel);
         } 
         #endregion
 

@@ -1070,7 +1070,7 @@ namespace SensorModules
         public void powerUp()
         {
             EngrLogger.writeToColumns("[MSC] Powering up MSC");
-            motherboard.EnableChannelPower(MotherBoard.ChannelNames.MSC);
+            motherboard.EnableChannelPower(MotherBoard.ChannelNames.MSCChannel);
             ((SerialPort)_port).DiscardInBuffer();
             ((SerialPort)_port).DiscardOutBuffer();
         }
@@ -1081,7 +1081,7 @@ namespace SensorModules
         public void powerDown()
         {
             EngrLogger.writeToColumns("[MSC] Powering down MSC");
-            motherboard.DisableChannelPower(MotherBoard.ChannelNames.MSC);
+            motherboard.DisableChannelPower(MotherBoard.ChannelNames.MSCChannel);
         }
 
         /// <summary>

@@ -262,7 +262,7 @@ namespace SensorModules
         public void powerUp()
         {
             EngrLogger.writeToColumns("Powering up 4330 Optode");
-            motherboard.EnableChannelPower(MotherBoard.ChannelNames.dPort6);
+            motherboard.EnableChannelPower(MotherBoard.ChannelNames.OptodeChannel);
             // The sensor gets 3 s after power is enabled before init writes to the port; init then
             // runs on every power up.
             Thread.Sleep(3000);
@@ -272,7 +272,7 @@ namespace SensorModules
         public void powerDown()
         {
             EngrLogger.writeToColumns("Powering down 4330 Optode");
-            motherboard.DisableChannelPower(MotherBoard.ChannelNames.dPort6);
+            motherboard.DisableChannelPower(MotherBoard.ChannelNames.OptodeChannel);
         }
 
         // 7/15/13  If it is already awake, responds with #<lf>  seems to be that way in setup mode - we saw that in the 4330 (square box)

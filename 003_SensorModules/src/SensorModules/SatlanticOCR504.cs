@@ -71,10 +71,10 @@ namespace SensorModules
             EngrLogger.writeToColumns("Powering down OCR504");
             // Power is cut and restored so the sensor restarts from a known state; each 5 s wait
             // gives the channel time to settle before the next step.
-            motherboard.DisableChannelPower(MotherBoard.ChannelNames.SPARE_1);
+            motherboard.DisableChannelPower(MotherBoard.ChannelNames.RadiometerChannel);
             Thread.Sleep(5000);
             EngrLogger.writeToColumns("Powering up OCR504");
-            motherboard.EnableChannelPower(MotherBoard.ChannelNames.SPARE_1);
+            motherboard.EnableChannelPower(MotherBoard.ChannelNames.RadiometerChannel);
             Thread.Sleep(5000);
 
             // Clear serial port buffer in OCR 504
@@ -198,13 +198,13 @@ namespace SensorModules
         public void powerUp()
         {
             EngrLogger.writeToColumns("Powering up OCR504");
-            motherboard.EnableChannelPower(MotherBoard.ChannelNames.SPARE_1);
+            motherboard.EnableChannelPower(MotherBoard.ChannelNames.RadiometerChannel);
         }
 
         public void powerDown()
         {
             EngrLogger.writeToColumns("Powering down OCR504");
-            motherboard.DisableChannelPower(MotherBoard.ChannelNames.SPARE_1);
+            motherboard.DisableChannelPower(MotherBoard.ChannelNames.RadiometerChannel);
         }
 
         private void sendStopFreeRun()

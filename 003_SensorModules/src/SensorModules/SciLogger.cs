@@ -61,7 +61,7 @@ namespace SensorModules {
         static readonly byte[] Eop = {0x3C, 0x45, 0x4F, 0x50, 0x3E, 0x20, 0x3A, 0x20};
 
         static FileQueue _fileQ;
-        static QRecord _qRecord;
+        static QRecord _qRecord = new QRecord(null);
         static StringBuilder gpsPositionSB = new StringBuilder("Lon Lat numSats gpsFixTime TTFF:\t no fix");
         static StringBuilder sbDataFileHeader = new StringBuilder(64);
 
