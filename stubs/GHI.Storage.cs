@@ -15,6 +15,13 @@ namespace GHI.IO.Storage
                 throw new InvalidOperationException("No SD card: " + Folder + " does not exist");
         }
 
+        public bool IsMounted { get; private set; }
+
+        public void Mount()
+        {
+            IsMounted = true;
+        }
+
         public string RootDirectory { get { return "\\SD"; } }
     }
 }
@@ -22,4 +29,3 @@ namespace GHI.IO.Storage
 // Namespaces the firmware imports but uses nothing of; a type each makes them exist.
 namespace GHI.IO { internal static class Namespace { } }
 namespace GHI.IO.Serial { internal static class Namespace { } }
-namespace GHI.Hardware { internal static class Namespace { } }

@@ -23,6 +23,7 @@ namespace Microsoft.SPOT
 
     public class EventArgs : System.EventArgs
     {
+        public static new readonly EventArgs Empty = new EventArgs();
     }
 
     public static class ResourceUtility

@@ -3,6 +3,7 @@ using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
+using EventArgs = Microsoft.SPOT.EventArgs;
 using SWModules;
 
 
