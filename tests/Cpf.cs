@@ -16,6 +16,8 @@ namespace Tests
         public readonly string Dir;
         public readonly Link Console;
         public Child Program;
+        /// <summary>What the console showed up to its first prompt.</summary>
+        public string Banner;
         private readonly HashSet<string> logDirsBefore;
         private readonly bool hadConfig;
         private readonly List<Link> links = new List<Link>();
@@ -35,8 +37,8 @@ namespace Tests
         public void Start()
         {
             Program = new Child(Child.Exe("CPF.exe"), "", Dir);
-            if (!Console.WaitFor("CPF> ", 60000))
-                throw new TimeoutException("no prompt; output: " + Program.Output);
+            try { Banner = Console.ReadUntil("CPF> ", 60000); }
+            catch (TimeoutException e) { throw new TimeoutException(e.Message + "; output: " + Program.Output); }
         }
 
         /// <summary>Another serial link in the program's folder (COM1..COM12, GPS).</summary>
