@@ -61,6 +61,17 @@ namespace Tests
             return Console.ReadUntil("CPF> ", ms);
         }
 
+        /// <summary>
+        /// Reboots the board from the console (the process ends, and its open log file is written
+        /// out), then returns the newest engineering log of the run.
+        /// </summary>
+        public string RebootAndReadLog()
+        {
+            Console.Send("reboot\r");
+            if (!Program.WaitForExit(20000)) throw new TimeoutException("no reboot; output: " + Program.Output);
+            return EngLog;
+        }
+
         /// <summary>The log folders this run made.</summary>
         public IEnumerable<string> NewLogDirs
         {

@@ -80,7 +80,7 @@ namespace Tests
             byte[] field = new byte[4];
             byte[] line = Encoding.ASCII.GetBytes("+SBDIX: 0,12,1\r\n");
             byte[] wide = new byte[16];
-            Assert.Equal(7, Utils.getField(line, (byte)',', 0, ref wide));
+            Assert.Equal(9, Utils.getField(line, (byte)',', 0, ref wide));
             Assert.Equal(2, Utils.getField(line, (byte)',', 1, ref field));
             Assert.Equal("12", Encoding.ASCII.GetString(field, 0, 2));
             Assert.Equal(1, Utils.getField(line, (byte)',', 2, ref field));
