@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -48,8 +49,9 @@ namespace Tests
             {
                 var file = (FileStream)typeof(EngrLogger).GetField("engrLogFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 file.Flush();
-                using (var s = new FileStream(EngrLogger.fileName.ToString().Replace('\\', '/'), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var r = new StreamReader(s)) return r.ReadToEnd();
+                // Mono refuses a second open of a file held for writing (sharing violation): cat reads it.
+                var cat = new ProcessStartInfo("cat", "\"" + EngrLogger.fileName.ToString().Replace('\\', '/') + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+                using (var p = Process.Start(cat)) return p.StandardOutput.ReadToEnd();
             }
         }
     }

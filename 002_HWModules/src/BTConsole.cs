@@ -160,7 +160,7 @@ namespace HWModules {
                     }
                     catch {
                         sbTemp.Clear().Append("[ERROR] parsing console command argument: ");
-                        sbTemp.Append(SafeEncoding.GetChars(consoleCommandMessage, 0, lI - 1));
+                        sbTemp.Append(SafeEncoding.GetChars(consoleCommandMessage, 0, lI));
                         EngrLogger.writeToColumns(sbTemp);
                         // A bad number returns before any setting changes and before
                         // sbConsoleCommand is reset.

@@ -476,15 +476,12 @@ namespace HWModules
 
             sbTemp.Clear().Append(sdVol.RootDirectory);
             sbTemp.Append(@"\data\");
-            // This lists the data folder, but numFilesOnDisk below counts the root directory
-            // instead. If the two counts differ, fileList[didx] can fall outside the array; the
-            // catch logs this and the loop goes on.
             string[] fileList = Directory.GetFiles(sbTemp.ToString());
             sbTemp.Clear().Append("Processing GETDIR Console message");
             writeToColumns(sbTemp);
             FileInfo fileInfo;
             
-            numFilesOnDisk = Directory.GetFiles(sdVol.RootDirectory).Length;
+            numFilesOnDisk = fileList.Length;
 
             int fileNum = 19;
             // Only the newest numFilesToGet entries are reported. Example: 25 files gives start 5,
