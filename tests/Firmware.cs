@@ -32,12 +32,15 @@ namespace Tests
                 MissionConfig.LoadConfig(@"\SD\cpf.xml");
                 EngrLogger.init(new StringBuilder(SV.CurrentState.ToString()));
                 var made = Directory.GetDirectories("/SD/data").Except(before).ToList();
-                AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+                EventHandler cleanUp = (s, e) =>
                 {
                     EngrLogger.closeEngrLogFile();
                     foreach (string d in made) try { Directory.Delete(d, true); } catch (IOException) { }
                     if (!hadConfig) File.Delete("/SD/cpf.xml");
                 };
+                // The test runner ends the tests' application domain, or the process.
+                AppDomain.CurrentDomain.DomainUnload += cleanUp;
+                AppDomain.CurrentDomain.ProcessExit += cleanUp;
                 started = true;
             }
         }
