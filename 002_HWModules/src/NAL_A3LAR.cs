@@ -656,6 +656,10 @@ namespace HWModules
                     Array.Copy(Encoding.UTF8.GetBytes(noCarrierResponse.ToString()), expectedResponse, noCarrierResponse.Length);
                     expectedResponseLength = noCarrierResponse.Length;
                     break;
+                case commands.connected:
+                    Array.Copy(Encoding.UTF8.GetBytes(connectedResponse.ToString()), expectedResponse, connectedResponse.Length);
+                    expectedResponseLength = connectedResponse.Length;
+                    break;
 
                 case commands.ath0:
                     Array.Copy(Encoding.UTF8.GetBytes(okResponse.ToString()), expectedResponse, okResponse.Length);

@@ -233,7 +233,7 @@ namespace HWModules
                 if (gpsPosition.numSats >= 4)
                 {
                     //got position, return from this routine
-                    gpsPosition.gpsTTFF = DateTime.Now - gpsPowerupTime;
+                    latestPosition.gpsTTFF = DateTime.Now - gpsPowerupTime;
 
                     EngrLogger.writeToColumns("Succesful GPS getPosition");
                     return gpsPosition.numSats;
