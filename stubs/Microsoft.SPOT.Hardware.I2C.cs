@@ -115,7 +115,9 @@ namespace Stubs.Board
     /// <summary>
     /// A chip of byte registers whose image is the file hw/i2c-0xNN (hex bytes separated by white
     /// space, byte k = register k), reloaded when the file changes. A write's first byte sets the
-    /// register pointer and the rest are stored from there on; a read returns bytes from the pointer on.
+    /// register pointer and the rest are stored from there on (the pointer moves on only when another
+    /// byte follows, so it stays on the last register written, as on the LTC2946); a read returns
+    /// bytes from the pointer on.
     /// </summary>
     public class RegisterChip : II2CChip
     {
@@ -148,7 +150,7 @@ namespace Stubs.Board
                 Reload();
                 if (data.Length == 0) return;
                 pointer = data[0];
-                for (int i = 1; i < data.Length; i++) Registers[pointer++] = data[i];
+                for (int i = 1; i < data.Length; i++) Registers[i == 1 ? pointer : ++pointer] = data[i];
             }
         }
 

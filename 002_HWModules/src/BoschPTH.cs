@@ -266,7 +266,7 @@ namespace HWModules
             int var1 = ((((adc_T >> 3) - ((int)CalibrationData.dig_T1 << 1))) *
                         ((int)CalibrationData.dig_T2)) >> 11;
 
-            int var2 = ((((adc_T >> 4) - ((int)CalibrationData.dig_T1) *
+            int var2 = (((((adc_T >> 4) - ((int)CalibrationData.dig_T1)) *
                           ((adc_T >> 4) - ((int)CalibrationData.dig_T1))) >> 12) *
                          ((int)CalibrationData.dig_T3)) >> 14;
 
@@ -284,7 +284,7 @@ namespace HWModules
             int var2 = (((var1 >> 2) * (var1 >> 2)) >> 11) * CalibrationData.dig_P6;
             var2 = var2 + ((var1 * CalibrationData.dig_P5) << 1);
             var2 = (var2 >> 2) + (CalibrationData.dig_P4 << 16);
-            var1 = ((CalibrationData.dig_P3 * ((var1 >> 2) >> 13)) >> 3) + ((CalibrationData.dig_P2 * var1) >> 1) >> 18;
+            var1 = ((CalibrationData.dig_P3 * (((var1 >> 2) * (var1 >> 2)) >> 13)) >> 3) + ((CalibrationData.dig_P2 * var1) >> 1) >> 18;
             var1 = ((((32768 + var1)) * CalibrationData.dig_P1) >> 15);
             // A zero divisor would throw in the division below, so 0 is returned as the pressure.
             if (var1 == 0) return 0; // avoid exception caused by divide by zero 0
@@ -397,9 +397,8 @@ namespace HWModules
             int adc_H = (h_msb << 8) + h_lsb;
 
             uint humidity = bme280_compensate_H_int32(adc_H);
-            // The divisor of 1000 is applied to a Q22.10 value, which uses 1024 per unit. The
-            // result is scaled by 1000 rather than 1024.
-            return humidity / 1000F;
+            // Q22.10: 1024 per %RH.
+            return humidity / 1024F;
         }
 
         // Specific functions for method of obtaining temperature, humidity and pressure for can

@@ -428,9 +428,9 @@ namespace HWModules
             else
             {
 
-                // 32-bit big-endian count assembled in double arithmetic. The int products stay in
-                // range because each byte is at most 255 and the top factor is 2^24.
-                milliSeconds = milliSecondsPerLSB * ((registerBytes4[0] * (256 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
+                // 32-bit big-endian count assembled in double arithmetic, so a top byte of 0x80 or
+                // more stays positive.
+                milliSeconds = milliSecondsPerLSB * ((registerBytes4[0] * (256.0 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
 
             }
 
@@ -462,7 +462,7 @@ namespace HWModules
 
                 // Scaled with uCoulombsPerLSB. getVICE scales the same register with its own
                 // constants.
-                uCoulombs = uCoulombsPerLSB * ((registerBytes4[0] * (256 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
+                uCoulombs = uCoulombsPerLSB * ((registerBytes4[0] * (256.0 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
 
             }
 
@@ -492,7 +492,7 @@ namespace HWModules
             else
             {
 
-                milliJoules = milliJoulesPerLSB * ((registerBytes4[0] * (256 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
+                milliJoules = milliJoulesPerLSB * ((registerBytes4[0] * (256.0 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
                 
             }
 
@@ -629,7 +629,7 @@ namespace HWModules
             else
             {
 
-				vice.uCoulombs =  ((registerBytes4[0] * (256 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
+				vice.uCoulombs =  ((registerBytes4[0] * (256.0 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
 
                 // Raw count x mA/LSB x 16 x 0.01639542 / 1000. For example, 1000 counts at 0.5 mA
                 // gives 1000 x 0.5 x 16 x 0.01639542 / 1000 = 0.1311634.
@@ -671,7 +671,7 @@ namespace HWModules
             else
             {
 
-				vice.milliJoules = ((registerBytes4[0] * (256 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
+				vice.milliJoules = ((registerBytes4[0] * (256.0 * 256 * 256)) + (registerBytes4[1] * (256 * 256)) + (registerBytes4[2] * (256)) + registerBytes4[3]);
 
                 // Raw count x mA/LSB x V/LSB x 65536 x 0.01639542 / 1000. For example, 1000 counts
                 // at 0.5 mA and 0.025 V gives 13.43113.
