@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -11,7 +12,8 @@ namespace Tests
     /// <summary>
     /// The firmware's library jobs run in the test process, joined as CPF.Program.Main joins them:
     /// the board, the saved state, the mission settings and the engineering log, once per process.
-    /// The log folder it makes on /SD is removed when the process ends.
+    /// The log folder it makes on /SD is removed when the tests' AppDomain unloads (xunit runs them
+    /// in one of their own, which never sees ProcessExit).
     /// </summary>
     public static class Firmware
     {
@@ -31,7 +33,7 @@ namespace Tests
                 MissionConfig.LoadConfig(@"\SD\cpf.xml");
                 EngrLogger.init(new StringBuilder(SV.CurrentState.ToString()));
                 var made = Directory.GetDirectories("/SD/data").Except(before).ToList();
-                AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+                AppDomain.CurrentDomain.DomainUnload += (s, e) =>
                 {
                     EngrLogger.closeEngrLogFile();
                     foreach (string d in made) try { Directory.Delete(d, true); } catch (IOException) { }
@@ -48,9 +50,20 @@ namespace Tests
             {
                 var file = (FileStream)typeof(EngrLogger).GetField("engrLogFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 file.Flush();
-                using (var s = new FileStream(EngrLogger.fileName.ToString().Replace('\\', '/'), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var r = new StreamReader(s)) return r.ReadToEnd();
+                return Read(EngrLogger.fileName.ToString());
             }
+        }
+
+        /// <summary>
+        /// A file the firmware may hold open for writing (Mono lets no other FileStream of the same
+        /// process open such a file, whatever its FileShare), read by `cat`.
+        /// </summary>
+        public static string Read(string path)
+        {
+            var cat = Process.Start(new ProcessStartInfo("cat", "\"" + path.Replace('\\', '/') + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string text = cat.StandardOutput.ReadToEnd();
+            cat.WaitForExit();
+            return text;
         }
     }
 }

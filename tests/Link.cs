@@ -33,6 +33,27 @@ namespace Tests
             Far.Open();
         }
 
+        private static readonly System.Collections.Generic.Dictionary<string, Link> shared = new System.Collections.Generic.Dictionary<string, Link>();
+
+        /// <summary>
+        /// One link per name for the whole test run, in the working directory, for the ports that a
+        /// firmware singleton opens once and keeps (CTD1 on COM1, MSC1 on COM5...); removed when the
+        /// tests' AppDomain unloads.
+        /// </summary>
+        public static Link Shared(string name)
+        {
+            lock (shared)
+            {
+                Link link;
+                if (!shared.TryGetValue(name, out link))
+                {
+                    shared[name] = link = new Link(name);
+                    AppDomain.CurrentDomain.DomainUnload += (s, e) => link.Dispose();
+                }
+                return link;
+            }
+        }
+
         public void Send(string text)
         {
             byte[] bytes = Encoding.ASCII.GetBytes(text);

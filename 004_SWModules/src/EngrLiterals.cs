@@ -33,8 +33,9 @@ namespace SWModules
       FNU = 46, COL_46 = 46,
     }
 
-    // Column numbers of the CTD driver's records.
-    public const int error = (int)ColumnNums.DateTime;
+    // Column numbers of the CTD driver's records. The first of a record is a ColumnNums, so that
+    // writeToColumns(error, time, ...) takes it as a column, not as the console verbosity.
+    public const ColumnNums error = ColumnNums.DateTime;
     public const int state = (int)ColumnNums.state;
     public const int errorMessage = (int)ColumnNums.Notes;
     public const int byteArray = (int)ColumnNums.Error;
