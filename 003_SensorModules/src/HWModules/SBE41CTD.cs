@@ -1138,7 +1138,7 @@ namespace HWModules
 
                         // log it
                         sbTemp2.Clear(); sbTemp2.Append("CTD pressure only post: "); sbTemp2.Append(sbTemp);
-                        EngrLogger.writeToColumns(EngrLiterals.error, DateTime.Now, sbTemp2.Replace('\t', ','));
+                        EngrLogger.writeToColumns(EngrLiterals.error, DateTime.Now, EngrLiterals.errorMessage, sbTemp2.Replace('\t', ','));
                     }
                 }
 
@@ -1229,7 +1229,7 @@ namespace HWModules
 
                         // log it
                         sbTemp2.Clear(); sbTemp2.Append("CTD pts post: "); sbTemp2.Append(sbTemp);
-                        EngrLogger.writeToColumns(EngrLiterals.error, DateTime.Now, sbTemp2.Replace('\t', ','));
+                        EngrLogger.writeToColumns(EngrLiterals.error, DateTime.Now, EngrLiterals.errorMessage, sbTemp2.Replace('\t', ','));
                     }
                 }
             }

@@ -157,6 +157,7 @@ namespace SensorModules {
 
             cpData.Clear();
             cpData.Append("\r\nCP Data\r\n");
+            resetSampleStrings();
 
             msgFileName.Clear();
             msgFileName.Append(EngrLogger.fileNameBase);
@@ -860,7 +861,7 @@ namespace SensorModules {
                 Debug.Print(l);
             f.Close();
             if (msgWasOpen)
-                msgFile = new FileStream(msgFileName.ToString(), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+                msgFile = new FileStream(msgFileName.ToString(), System.IO.FileMode.Append, System.IO.FileAccess.Write);
 
         }
 
