@@ -12,7 +12,8 @@ namespace Tests
     /// <summary>
     /// The firmware's library jobs run in the test process, joined as CPF.Program.Main joins them:
     /// the board, the saved state, the mission settings and the engineering log, once per process.
-    /// The log folder it makes on /SD is removed when the process ends.
+    /// The log folder it makes on /SD is removed when the tests' AppDomain unloads (xunit runs them
+    /// in one of their own, which never sees ProcessExit).
     /// </summary>
     public static class Firmware
     {
@@ -52,10 +53,20 @@ namespace Tests
             {
                 var file = (FileStream)typeof(EngrLogger).GetField("engrLogFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 file.Flush();
-                // Mono refuses a second open of a file held for writing (sharing violation): cat reads it.
-                var cat = new ProcessStartInfo("cat", "\"" + EngrLogger.fileName.ToString().Replace('\\', '/') + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-                using (var p = Process.Start(cat)) return p.StandardOutput.ReadToEnd();
+                return Read(EngrLogger.fileName.ToString());
             }
+        }
+
+        /// <summary>
+        /// A file the firmware may hold open for writing (Mono lets no other FileStream of the same
+        /// process open such a file, whatever its FileShare), read by `cat`.
+        /// </summary>
+        public static string Read(string path)
+        {
+            var cat = Process.Start(new ProcessStartInfo("cat", "\"" + path.Replace('\\', '/') + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string text = cat.StandardOutput.ReadToEnd();
+            cat.WaitForExit();
+            return text;
         }
     }
 }
