@@ -69,6 +69,10 @@ namespace Tests
                 Assert.True(SV.SurfaceOpsGo);
                 command("cpf exit");
                 Assert.Equal(CPFStates.Fault, SV.CurrentState);
+                EngrLogger.Comment("after exit");
+                string log = Firmware.EngLog;
+                Assert.Contains("\tFault\tafter exit", log);
+                Assert.Contains("Reset Controller Status Register Value", log); // date's new file kept the old lines
                 command("$$$");
                 Assert.True(console.Enabled);
                 command("exit");

@@ -285,7 +285,7 @@ namespace HWModules
                     sbWrite.Append(token);
                     sbWrite.Append(timeNow.ToString(FmtTime));
                     sbWrite.Append(token);
-                    sbWrite.Append(CurrentState);
+                    sbWrite.Append(SV.CurrentState);
                     sbWrite.Append(token);
                     sbWrite.Append(values[0]);
                 }
@@ -323,7 +323,7 @@ namespace HWModules
                                     }
                                     else if (columnNum == 1) // Current State
                                     {
-                                        sbWrite.Append(CurrentState);
+                                        sbWrite.Append(SV.CurrentState);
                                     }
                                     else if (columnNum == (int)EngrLiterals.ColumnNums.Notes) //Notes
                                     {
@@ -562,9 +562,9 @@ namespace HWModules
                 fileNameBase.Append(fileName);
                 fileName.Append(".eng");
 
-                // OpenOrCreate does not truncate. Reopening an existing name writes over its
-                // start, and any longer old content is left after the new data.
-                engrLogFile = new FileStream(fileName.ToString(), FileMode.OpenOrCreate, FileAccess.Write);
+                // Reopening an existing name (a new file after `date` keeps the folder and the
+                // profile number) continues it after its old content.
+                engrLogFile = new FileStream(fileName.ToString(), FileMode.Append, FileAccess.Write);
 
                 if (!engrLogFile.CanWrite)
                 {
