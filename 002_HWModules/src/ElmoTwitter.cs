@@ -121,7 +121,7 @@ namespace HWModules
             // on what is sent.
             Array.Clear(TXBytes, 0, TXBytes.Length);
             TXBytes = Encoding.UTF8.GetBytes(jogVelocityCPS.ToString());
-            TXBytesLength = Array.IndexOf(TXBytes, (byte)0);
+            TXBytesLength = TXBytes.Length;
 
             IOPort.Write(TXBytes, 0, TXBytesLength);
             IOPort.Write(semicolon, 0, semicolon.Length);

@@ -668,7 +668,7 @@ namespace HWModules{
             // closeOnEtx is a field, so a session that omits the sixth argument reuses the value
             // from the previous com command. Arguments are parsed in order and the first invalid
             // one aborts.
-            if(!ParseSerialConfig(ref portnum, ref baud, ref databits, ref parity, ref closeOnEtx))
+            if(!ParseSerialConfig(ref portnum, ref baud, ref databits, ref parity, ref stopbits, ref closeOnEtx))
                 return;
 
             //Use Serialports 2-6
@@ -745,7 +745,7 @@ namespace HWModules{
             }
         }
 
-        private bool ParseSerialConfig(ref int portnum, ref int baud, ref int databits, ref Parity parity, ref bool closeOnEtx){
+        private bool ParseSerialConfig(ref int portnum, ref int baud, ref int databits, ref Parity parity, ref StopBits stopbits, ref bool closeOnEtx){
             for(int i = 1; i < cmdtok.Length; i ++){
                 switch(i){
                     case 1: //portnum
@@ -803,7 +803,6 @@ namespace HWModules{
                         }
                         break;
                     case 5: //stopbits
-                        StopBits stopbits;
                         try{
                             double s = double.Parse(cmdtok[5]);
                             if(s == 1)

@@ -279,7 +279,6 @@ namespace HWModules
             }
             catch
             {
-                _bridge.Dispose();
                 _bridge = null;
                 return false;
             }
@@ -293,6 +292,7 @@ namespace HWModules
             if (!IsOpen) return;
             _bridge.Dispose();
             _bridge = null;
+            IsOpen = false;
         }
         
         /// <summary>
@@ -390,6 +390,8 @@ namespace HWModules
         public void ProcessHardwareIrq(uint port, uint state, DateTime time)
         {
             int readCnt;
+            // The handler stays registered after Close; a closed port leaves the IRQ to an open one.
+            if (!IsOpen) return;
             lock (_rwLock)
             {
                 try
