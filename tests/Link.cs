@@ -81,19 +81,8 @@ namespace Tests
         /// <summary>Waits until the far end has received text; forgets what came before it.</summary>
         public bool WaitFor(string text, int ms = 20000)
         {
-            var until = DateTime.UtcNow.AddMilliseconds(ms);
-            while (true)
-            {
-                string all = Received;
-                int at = all.IndexOf(text, StringComparison.Ordinal);
-                if (at >= 0)
-                {
-                    received.Remove(0, at + text.Length);
-                    return true;
-                }
-                if (DateTime.UtcNow > until) return false;
-                Thread.Sleep(20);
-            }
+            try { ReadUntil(text, ms); return true; }
+            catch (TimeoutException) { return false; }
         }
 
         /// <summary>Waits for text and returns what came up to it (for asserting on lines).</summary>
