@@ -48,8 +48,9 @@ namespace Tests
             {
                 var file = (FileStream)typeof(EngrLogger).GetField("engrLogFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
                 file.Flush();
-                using (var s = new FileStream(EngrLogger.fileName.ToString().Replace('\\', '/'), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var r = new StreamReader(s)) return r.ReadToEnd();
+                // Mono refuses a second FileStream on a file open for writing, so cat reads it.
+                using (var cat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cat", EngrLogger.fileName.ToString().Replace('\\', '/')) { UseShellExecute = false, RedirectStandardOutput = true }))
+                    return cat.StandardOutput.ReadToEnd();
             }
         }
     }
