@@ -64,6 +64,13 @@ namespace Tests
             return log;
         }
 
+        /// <summary>A file the firmware holds open (Mono refuses a second FileStream on it).</summary>
+        public static string Cat(string path)
+        {
+            using (var cat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cat", path.Replace('\\', '/')) { UseShellExecute = false, RedirectStandardOutput = true }))
+                return cat.StandardOutput.ReadToEnd();
+        }
+
         /// <summary>Starts a science sample cycle of one instrument, in a state that samples.</summary>
         public static void Sample(SciLogger.Instruments instrument)
         {
@@ -86,6 +93,9 @@ namespace Tests
                                            "Set Comm TimeOut(Always On)\r\n", "Set Enable Sleep(no)\r\n", "get all\r\n", "Do Sample\r\n" })
                 Assert.Contains(cmd, sent);
             Assert.True(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.OptodeChannel));
+            Optode1.Instance.getConfigXML();
+            Optode1.Instance.getDataXML();
+            Assert.True(optode.WaitFor("get ConfigXML\r\nget DataXML\r\n"));
 
             int mark = Firmware.EngLog.Length;
             InstrumentLinks.Sample(SciLogger.Instruments.Optode);
@@ -110,6 +120,8 @@ namespace Tests
             // AppendLine ends the commands with the host's new line ("\n" here, "\r\n" on NETMF).
             Assert.Contains("!!!!!!!!!!!!!!!$pkt 1" + Environment.NewLine + "$ave 1" + Environment.NewLine, flbb.Received);
             Assert.True(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.FLBBChannel));
+            SciLogger.writeMsgHeader();
+            Assert.Contains("# FLBB setup: Pkt = 1 Ave = 1\r\n# flbbmode(1)\r\n", InstrumentLinks.Cat(EngrLogger.fileNameBase + ".msg"));
 
             // Not sampling: a line is logged, not posted.
             int mark = Firmware.EngLog.Length;

@@ -14,7 +14,15 @@ namespace SWModules
 
     public static event EncodingNotifier Notify;
 
-    public static UTF8Encoding UTF8 { get { return (UTF8Encoding)Encoding.UTF8; } }
+    public static UTF8Encoding UTF8 { get { return utf8; } }
+
+    private static readonly UTF8Encoding utf8 = new ZeroEndedUTF8();
+
+    /// <summary>UTF-8 whose GetChars(byte[]) ends at the first zero byte, as NETMF's does.</summary>
+    private sealed class ZeroEndedUTF8 : UTF8Encoding
+    {
+      public override char[] GetChars(byte[] bytes) { return SafeEncoding.GetChars(bytes); }
+    }
 
     public static char[] GetChars(byte[] bytes)
     {
