@@ -31,7 +31,8 @@ namespace Tests
                 MissionConfig.LoadConfig(@"\SD\cpf.xml");
                 EngrLogger.init(new StringBuilder(SV.CurrentState.ToString()));
                 var made = Directory.GetDirectories("/SD/data").Except(before).ToList();
-                AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+                // xunit runs the tests in an AppDomain of their own: its unload, not ProcessExit, comes.
+                AppDomain.CurrentDomain.DomainUnload += (s, e) =>
                 {
                     EngrLogger.closeEngrLogFile();
                     foreach (string d in made) try { Directory.Delete(d, true); } catch (IOException) { }

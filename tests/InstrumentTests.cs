@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>
     /// The instruments' links in the test's folder. The drivers are singletons that open their port
-    /// once, so each link stays for the whole test process and is removed when it ends.
+    /// once, so each link stays until the tests of the collection "Instruments" are done.
     /// </summary>
     public static class InstrumentLinks
     {
@@ -21,12 +21,17 @@ namespace Tests
             lock (links)
             {
                 Link link;
-                if (!links.TryGetValue(name, out link))
-                {
-                    links[name] = link = new Link(name);
-                    AppDomain.CurrentDomain.ProcessExit += (s, e) => link.Dispose();
-                }
+                if (!links.TryGetValue(name, out link)) links[name] = link = new Link(name);
                 return link;
+            }
+        }
+
+        public static void CloseAll()
+        {
+            lock (links)
+            {
+                foreach (Link link in links.Values) link.Dispose();
+                links.Clear();
             }
         }
 
@@ -74,11 +79,22 @@ namespace Tests
         /// <summary>Starts a science sample cycle of one instrument, in a state that samples.</summary>
         public static void Sample(SciLogger.Instruments instrument)
         {
+            CPFStates was = SV.CurrentState;
             SV.CurrentState = CPFStates.parkPt_holdPosition;
             SciLogger.startNewSampleCycle(instrument);
+            SV.CurrentState = was;
         }
     }
 
+    public sealed class InstrumentLinksFixture : IDisposable
+    {
+        public void Dispose() { InstrumentLinks.CloseAll(); }
+    }
+
+    [CollectionDefinition("Instruments")]
+    public class InstrumentsCollection : ICollectionFixture<InstrumentLinksFixture> { }
+
+    [Collection("Instruments")]
     public class InstrumentTests
     {
         [Fact]

@@ -12,6 +12,7 @@ namespace Tests
     /// MSC1 on COM5: the test plays the controller, answering each command the driver sends while
     /// a sequence is polled and the message queue drained, as the program's loop does.
     /// </summary>
+    [Collection("Instruments")]
     public class MSCTests
     {
         // Data records chosen here: the ISUS record's field 20 is the nitrate, the pH record's field 16 the pH.
