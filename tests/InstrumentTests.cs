@@ -10,29 +10,13 @@ namespace Tests
 {
     /// <summary>
     /// The instruments' links in the test's folder. The drivers are singletons that open their port
-    /// once, so each link stays until the tests of the collection "Instruments" are done.
+    /// once, so each link is shared by the whole test run (Link.Shared).
     /// </summary>
     public static class InstrumentLinks
     {
-        private static readonly Dictionary<string, Link> links = new Dictionary<string, Link>();
-
         public static Link Get(string name)
         {
-            lock (links)
-            {
-                Link link;
-                if (!links.TryGetValue(name, out link)) links[name] = link = new Link(name);
-                return link;
-            }
-        }
-
-        public static void CloseAll()
-        {
-            lock (links)
-            {
-                foreach (Link link in links.Values) link.Dispose();
-                links.Clear();
-            }
+            return Link.Shared(name);
         }
 
         private static bool sciLoggerReady;
@@ -72,8 +56,7 @@ namespace Tests
         /// <summary>A file the firmware holds open (Mono refuses a second FileStream on it).</summary>
         public static string Cat(string path)
         {
-            using (var cat = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cat", path.Replace('\\', '/')) { UseShellExecute = false, RedirectStandardOutput = true }))
-                return cat.StandardOutput.ReadToEnd();
+            return Firmware.Read(path);
         }
 
         /// <summary>Starts a science sample cycle of one instrument, in a state that samples.</summary>
@@ -86,13 +69,8 @@ namespace Tests
         }
     }
 
-    public sealed class InstrumentLinksFixture : IDisposable
-    {
-        public void Dispose() { InstrumentLinks.CloseAll(); }
-    }
-
     [CollectionDefinition("Instruments")]
-    public class InstrumentsCollection : ICollectionFixture<InstrumentLinksFixture> { }
+    public class InstrumentsCollection { }
 
     [Collection("Instruments")]
     public class InstrumentTests
