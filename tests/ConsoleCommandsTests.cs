@@ -55,8 +55,7 @@ namespace Tests
             try
             {
                 Assert.Contains("usage: date <year> <month> <day> <hour> <minute> <second>", command("date"));
-                string dbg = command("date 2030 1 2 3 4 5"); System.IO.File.WriteAllText("/tmp/dbg.txt", dbg + "\n---" + EngrLogger.fileName);
-                Assert.Contains("Opened new engr log file: " + EngrLogger.fileName, dbg);
+                Assert.Contains("Opened new engr log file: " + EngrLogger.fileName, command("date 2030 1 2 3 4 5"));
                 var set = new DateTime(2030, 1, 2, 3, 4, 5);
                 Assert.InRange(Stubs.Board.LocalClock.Now, set, set.AddSeconds(10));
                 Assert.InRange(RealTimeClock.GetDateTime(), set, set.AddSeconds(10));

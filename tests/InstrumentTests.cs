@@ -80,10 +80,10 @@ namespace Tests
         {
             InstrumentLinks.SciLoggerReady();
             Link optode = InstrumentLinks.Get("COM6");
-            optode.WaitFor(optode.Received); // forget what came before
             Optode1.Instance.powerUp();
+            optode.ReadUntil("Set Passkey(1000)\r\n"); // what came before is from earlier samples
             string sent = optode.ReadUntil("Do Sample\r\n");
-            foreach (string cmd in new[] { "Set Passkey(1000)\r\n", "Set Enable Text(no)\r\n", "Set Enable AirSaturation(no)\r\n",
+            foreach (string cmd in new[] { "Set Enable Text(no)\r\n", "Set Enable AirSaturation(no)\r\n",
                                            "Set Comm TimeOut(Always On)\r\n", "Set Enable Sleep(no)\r\n", "get all\r\n", "Do Sample\r\n" })
                 Assert.Contains(cmd, sent);
             Assert.True(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.OptodeChannel));

@@ -26,14 +26,20 @@ namespace Tests
                 optode = Link.Shared("COM6");
                 Optode1.Instance.init();
             }
+            DeleteFiles(); // science files other tests left at the same name
             SciLogger.openNewFiles();
+        }
+
+        private static void DeleteFiles()
+        {
+            foreach (string ext in new[] { ".msg", ".log", ".isus", ".dura" }) File.Delete(Base + ext);
         }
 
         private static void Close()
         {
             SciLogger.closeFiles();
             SV.CurrentState = CPFStates.SMNotRunning;
-            foreach (string ext in new[] { ".msg", ".log", ".isus", ".dura" }) File.Delete(Base + ext);
+            DeleteFiles();
         }
 
         [Fact]
