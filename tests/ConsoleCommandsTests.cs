@@ -55,7 +55,8 @@ namespace Tests
             try
             {
                 Assert.Contains("usage: date <year> <month> <day> <hour> <minute> <second>", command("date"));
-                Assert.Contains("Opened new engr log file: " + EngrLogger.fileName, command("date 2030 1 2 3 4 5"));
+                string reply = command("date 2030 1 2 3 4 5");
+                Assert.Contains("Opened new engr log file: " + EngrLogger.fileName, reply);
                 var set = new DateTime(2030, 1, 2, 3, 4, 5);
                 Assert.InRange(Stubs.Board.LocalClock.Now, set, set.AddSeconds(10));
                 Assert.InRange(RealTimeClock.GetDateTime(), set, set.AddSeconds(10));
