@@ -1,5 +1,5 @@
-// Stand-in for the NETMF core (Microsoft.SPOT): Debug output to standard output, NETMF's own
-// EventArgs, and ResourceUtility over a ResourceManager.
+// Stand-in for the NETMF core (Microsoft.SPOT): Debug output to standard output (none once the
+// process is ending), NETMF's own EventArgs, and ResourceUtility over a ResourceManager.
 using System;
 using System.Resources;
 
@@ -11,6 +11,9 @@ namespace Microsoft.SPOT
 
         public static void Print(string text)
         {
+            // A finalizer may print while Mono ends the process and the console is gone; the board
+            // runs none then, so nothing is written.
+            if (Environment.HasShutdownStarted) return;
             lock (printLock) Console.Out.WriteLine(text);
         }
 

@@ -58,59 +58,56 @@ namespace Tests
         public void RunsTheCommandSetFromCom4AndFromIridium()
         {
             Firmware.Start();
-            File.WriteAllText("/SD/data/bt-listed.txt", "abc");
-            try
+            WithConsole((com4, com3) =>
             {
-                WithConsole((com4, com3) =>
-                {
-                    BTConsole console = BTConsole.Instance;
-                    com4.Send("$MAXPROFILES,20\r\n");
-                    Assert.Contains("Processing Console Command: $MAXPROFILES,20\r\n", com4.ReadUntil("Setting Max Number of Profiles to: 20\r\n"));
-                    Assert.Equal(20, SV.MaxProfiles);
-                    SV.MissionTimedOut = true;
-                    com4.Send("$MISSIONTIMEOUT,5\r\n");
-                    com4.ReadUntil("Set MissionTimeout hours to: 05:00:00\r\n");
-                    Assert.Equal(TimeSpan.FromHours(5), SV.MissionTimeoutTS);
-                    Assert.False(SV.MissionTimedOut);
-                    com4.Send("$PARKTIME,90\r\n$PARKPRESSURE,50\r\n");
-                    com4.ReadUntil("Setting Park Pressure to: 50\r\n");
-                    Assert.Equal(TimeSpan.FromMinutes(90), console.DescendTable.parkTime);
-                    Assert.Equal(50f, console.DescendTable.pressure);
-                    com4.Send("$UPENGR,3\r\n$SIMP,12.5\r\n$GO\r\n");
-                    com4.ReadUntil("Processing Console Command: $GO\r\n");
-                    Assert.True(SV.UploadEngrFile);
-                    Assert.Equal(3, BTConsole.uploadEngrFileNum);
-                    Assert.Equal(12.5, typeof(BTConsole).GetField("simPressure", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
-                    Assert.True(SV.SurfaceOpsGo);
+                BTConsole console = BTConsole.Instance;
+                com4.Send("$MAXPROFILES,20\r\n");
+                Assert.Contains("Processing Console Command: $MAXPROFILES,20\r\n", com4.ReadUntil("Setting Max Number of Profiles to: 20\r\n"));
+                Assert.Equal(20, SV.MaxProfiles);
+                SV.MissionTimedOut = true;
+                com4.Send("$MISSIONTIMEOUT,5\r\n");
+                com4.ReadUntil("Set MissionTimeout hours to: 05:00:00\r\n");
+                Assert.Equal(TimeSpan.FromHours(5), SV.MissionTimeoutTS);
+                Assert.False(SV.MissionTimedOut);
+                com4.Send("$PARKTIME,90\r\n$PARKPRESSURE,50\r\n");
+                com4.ReadUntil("Setting Park Pressure to: 50\r\n");
+                Assert.Equal(TimeSpan.FromMinutes(90), console.DescendTable.parkTime);
+                Assert.Equal(50f, console.DescendTable.pressure);
+                com4.Send("$UPENGR,3\r\n$SIMP,12.5\r\n$GO\r\n");
+                com4.ReadUntil("Processing Console Command: $GO\r\n");
+                Assert.True(SV.UploadEngrFile);
+                Assert.Equal(3, BTConsole.uploadEngrFileNum);
+                Assert.Equal(12.5, typeof(BTConsole).GetField("simPressure", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+                Assert.True(SV.SurfaceOpsGo);
 
-                    com4.Send("$GETDIR\r\n");
-                    Assert.Contains("File Name = bt-listed.txt  Creation Date = ", com4.ReadUntil("Length = 3  FileNum = "));
-                    com4.Send("$RECOVERYTRUE\r\n");
-                    com4.ReadUntil("\t[ERROR] RECOVERYTRUE cmd from console\r\n");
-                    Assert.True(SV.ForceRecoveryState);
-                    com4.Send("$RECOVERYFALSE\r\n");
-                    com4.ReadUntil("\tConsole set SV.ForceRecoveryState false\r\n");
-                    Assert.False(SV.ForceRecoveryState);
-                    com4.Send("$FAKEMTSBD\r\n");
-                    com4.ReadUntil("Setting Park Pressure to: 30\r\n");
-                    Assert.Equal(TimeSpan.FromMinutes(5), console.DescendTable.parkTime);
+                // The run's folder holds the log being written.
+                string log = EngrLogger.fileName.ToString();
+                com4.Send("$GETDIR\r\n");
+                Assert.True(com4.WaitFor("File Name = " + log.Substring(log.LastIndexOf('\\') + 1) + "  Creation Date = "));
+                com4.Send("$RECOVERYTRUE\r\n");
+                com4.ReadUntil("\t[ERROR] RECOVERYTRUE cmd from console\r\n");
+                Assert.True(SV.ForceRecoveryState);
+                com4.Send("$RECOVERYFALSE\r\n");
+                com4.ReadUntil("\tConsole set SV.ForceRecoveryState false\r\n");
+                Assert.False(SV.ForceRecoveryState);
+                com4.Send("$FAKEMTSBD\r\n");
+                com4.ReadUntil("Setting Park Pressure to: 30\r\n");
+                Assert.Equal(TimeSpan.FromMinutes(5), console.DescendTable.parkTime);
 
-                    SV.DoStateEntry = false;
-                    com4.Send("$SURFACEOPS\r\n");
-                    com4.ReadUntil("Changing State to SurfaceOps\r\n");
-                    Assert.Equal(CPFStates.SurfaceOps, SV.CurrentState);
-                    Assert.True(SV.DoStateEntry);
-                    com4.Send("$EXIT\r\n");
-                    com4.ReadUntil("Console Exit Requested\r\n");
-                    Assert.Equal(CPFStates.Exiting, SV.CurrentState);
+                SV.DoStateEntry = false;
+                com4.Send("$SURFACEOPS\r\n");
+                com4.ReadUntil("Changing State to SurfaceOps\r\n");
+                Assert.Equal(CPFStates.SurfaceOps, SV.CurrentState);
+                Assert.True(SV.DoStateEntry);
+                com4.Send("$EXIT\r\n");
+                com4.ReadUntil("Console Exit Requested\r\n");
+                Assert.Equal(CPFStates.Exiting, SV.CurrentState);
 
-                    // The Iridium modem's far end sends a '$' line: it reaches the same console.
-                    com3.Send("$MAXPROFILES,33\r\n");
-                    Assert.Contains("\tSending $ Line to BTConsole.\r\n", com4.ReadUntil("Setting Max Number of Profiles to: 33\r\n"));
-                    Assert.Equal(33, SV.MaxProfiles);
-                });
-            }
-            finally { File.Delete("/SD/data/bt-listed.txt"); }
+                // The Iridium modem's far end sends a '$' line: it reaches the same console.
+                com3.Send("$MAXPROFILES,33\r\n");
+                Assert.Contains("\tSending $ Line to BTConsole.\r\n", com4.ReadUntil("Setting Max Number of Profiles to: 33\r\n"));
+                Assert.Equal(33, SV.MaxProfiles);
+            });
         }
 
         [Fact]

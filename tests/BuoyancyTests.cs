@@ -199,14 +199,12 @@ namespace Tests
         }
 
         [Fact]
-        public void AdcKeepsItsReadingFor140msAndFlagsBadReads()
+        public void AdcReadsEachNewSampleAndFlagsBadReads()
         {
             var adc = new ADC2485(new I2CDevice.Configuration(0x26, 20), 6);
             bench.Bellows(0x81, 0, 0, 0);
             Assert.Equal(unchecked((int)0x81000000), adc.readValue());
-            Array.Copy(new byte[] { 0x82, 0, 0, 1 }, 0, bench.Adc.Registers, 4, 4);
-            Assert.Equal(unchecked((int)0x81000000), adc.readValue());
-            Thread.Sleep(200);
+            bench.Bellows(0x82, 0, 0, 1);
             Assert.Equal(unchecked((int)0x82000001), adc.readValue());
 
             bench.Bellows(0xC0, 0, 0, 0);

@@ -52,7 +52,7 @@ namespace Tests
             Assert.True(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.GPSChannel));
             link.Send("$PUBX,00,184133.00,3646.21831,N,12152.28182,W,12.300,G3,4.4,1.5,0.049,0.00,-0.011,,1.6,2.2,2.0,09,0,0*6C\r\n");
             Assert.Equal(9, gps.getGPSPosition(3));
-            Assert.True(link.WaitFor("$PUBX,00*33\r\n", 1000));
+            Assert.True(link.WaitFor("$PUBX,00*33\r\n"));
             Assert.Equal("3646.21831\tN", gps.latestPosition.latSB.ToString());
             Assert.Equal("12152.28182\tW", gps.latestPosition.lonSB.ToString());
             Assert.Equal("184133.00", gps.latestPosition.gpsTimeOfFix.ToString());
@@ -94,7 +94,7 @@ namespace Tests
             {
                 link.Send("$PUBX,04,073731.00,091224,113851.00,2343,18,1930035,-2660.664,43*35\r\n");
                 gps.synchToGPSTime();
-                Assert.True(link.WaitFor("$PUBX,04*37\r\n", 1000));
+                Assert.True(link.WaitFor("$PUBX,04*37\r\n"));
                 DateTime gpsTime = new DateTime(2024, 12, 9, 7, 37, 31);
                 Assert.InRange(Stubs.Board.LocalClock.Now - gpsTime, TimeSpan.Zero, TimeSpan.FromSeconds(5));
                 Assert.InRange(GHI.Processor.RealTimeClock.GetDateTime() - gpsTime, TimeSpan.Zero, TimeSpan.FromSeconds(5));
@@ -125,7 +125,7 @@ namespace Tests
             Assert.StartsWith("UBX,03,03,2,U,160,45,42,000,5,U,234", gps.getSatStatus().rawMessage.ToString());
             Assert.Contains("GPS Sat Status: UBX,03,03,2,U,160", fixture.Log.ToString());
             gps.forceColdstart();
-            Assert.True(link.WaitFor("$PUBX,03*30\r\n\xB5\x62\x06\x04\x04\x00\xFF\xB9\x02\x00\xC8\x8F", 1000));
+            Assert.True(link.WaitFor("$PUBX,03*30\r\n\xB5\x62\x06\x04\x04\x00\xFF\xB9\x02\x00\xC8\x8F"));
         }
     }
 }

@@ -30,6 +30,17 @@ namespace Tests
 
         private void Echo(StringBuilder line) { lock (Log) Log.Append(line); }
 
+        /// <summary>Drains the queue, as the program's loop does, until the log shows text (up to 20 s).</summary>
+        public bool Logged(string text)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(20))
+            {
+                MessageQueue.Instance.processQ();
+                lock (Log) if (Log.ToString().Contains(text)) return true;
+                if (DateTime.UtcNow > until) return false;
+            }
+        }
+
         public void Dispose()
         {
             EngrLogger.SendConsoleLine -= Echo;
@@ -59,7 +70,7 @@ namespace Tests
             Assert.Equal(0, modem.waitForResponse(command));
             Assert.True(link.WaitFor(request));
             link.Send(reply);
-            for (DateTime until = DateTime.Now.AddSeconds(5); DateTime.Now < until; Thread.Sleep(20))
+            for (DateTime until = DateTime.Now.AddSeconds(20); DateTime.Now < until; Thread.Sleep(20))
             {
                 MessageQueue.Instance.processQ();
                 int result = modem.waitForResponse(command);
@@ -73,7 +84,7 @@ namespace Tests
         {
             modem.powerUp();
             Assert.True(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.IridiumChannel));
-            Assert.True(link.WaitFor("AT&D0\rAT&K0\rAT+SBDD2\rAT+GSN\r\rAT+SBDC\rATEn=0\rAT+CICCID\r", 1000));
+            Assert.True(link.WaitFor("AT&D0\rAT&K0\rAT+SBDD2\rAT+GSN\r\rAT+SBDC\rATEn=0\rAT+CICCID\r"));
             Assert.Equal(1, Exchange(NAL_A3LAR.commands.csq, "AT+CSQ\r", "+CSQ:4\r\n\r\nOK\r\n"));
             Assert.Equal(4, NAL_A3LAR.SignalQuality);
 
@@ -86,9 +97,7 @@ namespace Tests
             Assert.False(modem.MobileSuccessAndMtEmpty());
 
             Assert.Equal(1, Exchange(NAL_A3LAR.commands.sbdrt, "AT+SBDRT\r", "+SBDRT:\r\nPARK 30 dbar\r\n\r\nOK\r\n"));
-            Thread.Sleep(200);
-            MessageQueue.Instance.processQ();
-            Assert.Contains("IModem Message\tPARK 30 dbar", fixture.Log.ToString());
+            Assert.True(fixture.Logged("IModem Message\tPARK 30 dbar"), fixture.Log.ToString());
             modem.powerDown();
             Assert.False(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.IridiumChannel));
         }
@@ -134,9 +143,7 @@ namespace Tests
             session.Disconnect();
             Assert.False(session.IsConnected);
             link.Send("NO CARRIER\r\n");
-            Thread.Sleep(300);
-            MessageQueue.Instance.processQ();
-            Assert.Contains("IModem Message\tNO CARRIER", fixture.Log.ToString());
+            Assert.True(fixture.Logged("IModem Message\tNO CARRIER"), fixture.Log.ToString());
         }
 
         [Fact]

@@ -74,9 +74,15 @@ namespace Tests
         {
             Firmware.Start();
             int profile = SV.ProfileNum;
-            string[] names = Enumerable.Range(0, 21).Select(i => "/SD/data/lib-dir-" + i + ".txt").ToArray();
+            var names = new List<string>();
             try
             {
+                // 21 logs in the run's folder, as the program writes them.
+                for (SV.ProfileNum = 100; SV.ProfileNum <= 120; SV.ProfileNum++)
+                {
+                    EngrLogger.openNewEngFile();
+                    names.Add(EngrLogger.fileName.ToString().Replace('\\', '/'));
+                }
                 SV.ProfileNum = 6;
                 EngrLogger.closeEngrLogFile();
                 var echo = Echo(() => EngrLogger.writeToColumns("lib lost"));
@@ -89,12 +95,12 @@ namespace Tests
                 Assert.StartsWith("dd-MMM-yyyy\tHH:mm:ss.fff\ttext\t", lines[1]);
                 Assert.EndsWith("Opened new engr log file: " + EngrLogger.fileName, lines[2]);
 
-                // 21 files directly in \SD\data\: the newest 20 (by list order) are sent, IDs 19..0.
-                foreach (string f in names) File.WriteAllText(f, "x");
+                // 22 files or more in the run's folder: the newest 20 (by list order) are sent, IDs 19..0.
                 echo = Echo(EngrLogger.getDirectory);
                 var ids = echo.Where(l => l.StartsWith("File ID = ")).ToList();
                 Assert.Equal(20, ids.Count);
-                Assert.Equal(20, ids.Count(l => Regex.IsMatch(l, @"File Name = lib-dir-\d+\.txt  Creation Date = .*  Length = 1  FileNum = ")));
+                Assert.Equal(20, ids.Count(l => Regex.IsMatch(l, @"File Name = \S+  Creation Date = .*  Length = \d+  FileNum = \d+")));
+                Assert.Contains(ids, l => Regex.IsMatch(l, @"File Name = " + MissionConfig.PlatformName + @"\.1[0-2]\d\.eng  "));
                 Assert.StartsWith("File ID = 19 ", ids[0]);
                 Assert.StartsWith("File ID = 0 ", ids[19]);
             }

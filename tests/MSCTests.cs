@@ -45,12 +45,14 @@ namespace Tests
 
         /// <summary>
         /// Polls a sequence until it ends, draining the queue between polls; the controller answers
-        /// what it received since the last poll (null: silence). Returns the result and all that was sent.
+        /// what it received since its last answer, asked again as more comes (null: silence, or not
+        /// all of the command yet). Returns the result and all that was sent.
         /// </summary>
         private int Run(Func<int> sequence, Func<string, string> controller, out string sent)
         {
             Sent();
             var all = new System.Text.StringBuilder();
+            string pending = "";
             var until = DateTime.UtcNow.AddSeconds(60);
             int result;
             while ((result = sequence()) == 0 && DateTime.UtcNow < until)
@@ -58,8 +60,9 @@ namespace Tests
                 Thread.Sleep(50);
                 string cmd = Sent();
                 all.Append(cmd);
-                string reply = cmd.Length > 0 ? controller(cmd) : null;
-                if (reply != null) link.Send(reply);
+                pending += cmd;
+                string reply = cmd.Length > 0 ? controller(pending) : null;
+                if (reply != null) { link.Send(reply); pending = ""; }
                 Thread.Sleep(50);
                 MessageQueue.Instance.processQ();
             }
@@ -90,6 +93,8 @@ namespace Tests
             SciLogger.closeDuraFile();
 
             Assert.Equal(1, result);
+            // pH and NO3 posted last, so their post wrote the row; the check still sees both.
+            Assert.Equal(1, SciLogger.isPHandNO3Done());
             Assert.Equal("WT1," + Ctd + "WT2," + Ctd, sent);
             string log = Firmware.EngLog.Substring(mark);
             Assert.Contains("[MSC] Post NO3: 27.125", log);
@@ -192,8 +197,9 @@ namespace Tests
                 cmd();
             msc.powerDown();
             Assert.False(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.MSCChannel));
-            Thread.Sleep(300);
-            string sent = Sent();
+            string sent = "";
+            for (var until = DateTime.UtcNow.AddSeconds(20); !sent.EndsWith("TQ") && DateTime.UtcNow < until; Thread.Sleep(20))
+                sent += Sent();
             Assert.StartsWith("RTC,", sent);
             uint rtc = uint.Parse(sent.Substring(4, 10));
             Assert.InRange(rtc, before, after);

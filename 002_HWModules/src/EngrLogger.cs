@@ -30,7 +30,7 @@ namespace HWModules
     //  public static event SendLineDelegate SendConsoleLine - send a console msg
     //  public static bool init(StringBuilder currentstate) - initializes EngrLogger
     //  public static void writeToColumns(params object[] values) - write values
-    //  public static void getDirectory() - parses data/ directory on uSD card
+    //  public static void getDirectory() - parses the run's data/ directory on uSD card
     //  public static void closeEngrLogFile()
     //  public static void openNewEngFile()
     //
@@ -469,13 +469,12 @@ namespace HWModules
         }
 
         //*****************************************************************
-        //getDirectory: Reads the data directory within the SD drive.  On serial
+        //getDirectory: Reads the run's data directory (dirName) within the SD drive.  On serial
         //console logger, the sorted file list comes up.
         public static void getDirectory()
         {
 
-            sbTemp.Clear().Append(sdVol.RootDirectory);
-            sbTemp.Append(@"\data\");
+            sbTemp.Clear().Append(dirName);
             string[] fileList = Directory.GetFiles(sbTemp.ToString());
             sbTemp.Clear().Append("Processing GETDIR Console message");
             writeToColumns(sbTemp);

@@ -502,7 +502,7 @@ namespace HWModules
         public static void fakeMTSBD()
         {
             // Each ';'-separated command reaches the console as a received '$' line does.
-            foreach (string command in Encoding.UTF8.GetString(fakeMTSBDMessage).Trim().Split(';'))
+            foreach (string command in new string(SafeEncoding.GetChars(fakeMTSBDMessage)).Trim().Split(';'))
                 if (command.Length > 0) BTConsole.Instance.processConsoleCommand(Encoding.UTF8.GetBytes(command + "\r"));
         }
 

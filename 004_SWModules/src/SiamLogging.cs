@@ -57,7 +57,6 @@ namespace SWModules
     SurfaceOps = 19,
     Exiting = 20,
     SAFE = 21,
-    EndMission = 22,
     SampleCp = 23,
     AscendBB = 24,
     DescendBB = 25,

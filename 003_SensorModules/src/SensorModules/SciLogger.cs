@@ -72,6 +72,7 @@ namespace SensorModules {
 
         static Instruments instrumentsToSample;
         static Instruments instrumentsPosted;
+        static Instruments instrumentsPostedInRow;  // what had posted when the cycle's row was written
 
         static StringBuilder msgFileFooter    = new StringBuilder(1024);
         static StringBuilder msgFileHeader    = new StringBuilder(1024);
@@ -425,6 +426,7 @@ namespace SensorModules {
             }
             instrumentsToSample = instrumentsList;
             instrumentsPosted = Instruments.None;
+            instrumentsPostedInRow = Instruments.None;
 
             EngrLogger.writeToColumns("Starting New SciLogger Sample Cycle");
 
@@ -606,6 +608,7 @@ namespace SensorModules {
                     EngrLogger.writeToColumns(5, sbTemp);
                 }
             }
+            instrumentsPostedInRow = instrumentsPosted;
             instrumentsToSample = Instruments.None;
             instrumentsPosted = Instruments.None;
         }
@@ -798,7 +801,9 @@ namespace SensorModules {
                 EngrLogger.writeToColumns("SciLogger isPHandNO3Done: first check");
             }
 
-            if (posted(Instruments.Ph) && posted(Instruments.NO3)) {
+            // The post that completes the row clears the flags, so the row's are looked at too.
+            Instruments done = instrumentsPosted | instrumentsPostedInRow;
+            if ((done & Instruments.Ph) != 0 && (done & Instruments.NO3) != 0) {
                 firstCheck = true;
                 EngrLogger.writeToColumns("SciLogger isPHandN03Done: got PH and NO3");
                 return 1;
