@@ -30,17 +30,6 @@ namespace Tests
 
         private void Echo(StringBuilder line) { lock (Log) Log.Append(line); }
 
-        /// <summary>Drains the queue, as the program's loop does, until the log shows text (up to 20 s).</summary>
-        public bool Logged(string text)
-        {
-            for (DateTime until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(20))
-            {
-                MessageQueue.Instance.processQ();
-                lock (Log) if (Log.ToString().Contains(text)) return true;
-                if (DateTime.UtcNow > until) return false;
-            }
-        }
-
         public void Dispose()
         {
             EngrLogger.SendConsoleLine -= Echo;
@@ -97,7 +86,7 @@ namespace Tests
             Assert.False(modem.MobileSuccessAndMtEmpty());
 
             Assert.Equal(1, Exchange(NAL_A3LAR.commands.sbdrt, "AT+SBDRT\r", "+SBDRT:\r\nPARK 30 dbar\r\n\r\nOK\r\n"));
-            Assert.True(fixture.Logged("IModem Message\tPARK 30 dbar"), fixture.Log.ToString());
+            Assert.True(CTDTests.Drain(() => fixture.Log.ToString().Contains("IModem Message\tPARK 30 dbar"), 20000), fixture.Log.ToString());
             modem.powerDown();
             Assert.False(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.IridiumChannel));
         }
@@ -143,7 +132,7 @@ namespace Tests
             session.Disconnect();
             Assert.False(session.IsConnected);
             link.Send("NO CARRIER\r\n");
-            Assert.True(fixture.Logged("IModem Message\tNO CARRIER"), fixture.Log.ToString());
+            Assert.True(CTDTests.Drain(() => fixture.Log.ToString().Contains("IModem Message\tNO CARRIER"), 20000), fixture.Log.ToString());
         }
 
         [Fact]
