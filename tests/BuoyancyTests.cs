@@ -151,6 +151,12 @@ namespace Tests
             Assert.Equal(1, engine.moveBellowsInsideLimits());
             Assert.True(bench.Drive.WaitFor("MO=1;JV=0;BG;ST;MO=0;"));
             Assert.True(engine.motorStopped);
+
+            bench.Bellows(0xC0, 0, 0, 0); // a bad read: no position
+            Assert.False(engine.increaseBuoyancy(1000));
+            Assert.False(engine.decreaseBuoyancy(1000));
+            Assert.True(engine.motorStopped);
+            bench.Bellows(0x80, 0, 0, 0);
         }
 
         [Fact]
@@ -213,6 +219,10 @@ namespace Tests
             Assert.Equal(int.MaxValue, new ADC2485(new I2CDevice.Configuration(0x27, 20), 6).readValue());
             Assert.Contains("[ERROR] executing 2485 Transaction = 0", bench.Log);
             bench.Bellows(0x80, 0, 0, 0);
+
+            // At debugger verbosity above 2 (4 is the default) every 1000th position is printed.
+            Assert.True(MissionConfig.DebuggerVerbosityLevel > 2);
+            for (int i = 0; i < 1000; i++) engine.getBellowsPositionStringPot();
         }
     }
 }

@@ -118,9 +118,12 @@ namespace Tests
         public void RepliesThatDoNotParseLeaveThePressure()
         {
             CTD1 ctd = Start();
-            SV.CurrentState = CPFStates.SMNotRunning;
+            SV.CurrentState = CPFStates.OnSurface;
+            SBE41CTD.maxPressureThisProfile = double.NaN;
             Com1.Send("7.500\r\n");
             Assert.True(Drain(() => SV.Pressure == 7.5));
+            Assert.Equal(7.5, SBE41CTD.maxPressureThisProfile); // the profile's first pressure
+            SV.CurrentState = CPFStates.SMNotRunning;
             // an fp echo and a sign-on are skipped; a bad bare number and a bad first of three fields are errors
             Com1.Send("S>fp8.000\r\nSBE 41CP V 2.0\r\n7.5.1\r\nx8, 15.1234, 33.4560\r\n");
             Assert.True(Drain(() => Firmware.EngLog.Contains("[ERROR] parsing pressure in SBE41CTD.parse2 2 commas")));

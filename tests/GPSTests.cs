@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using HWModules;
@@ -67,23 +68,35 @@ namespace Tests
         }
 
         [Fact]
-        public void TooFewSatellitesTryAgainUpToTheLimitAndAReplyWithoutPubx00KeepsTheFix()
+        public void TooFewSatellitesTryAgainUpToTheLimitAndAReplyWithoutPubx00IsNoFix()
         {
-            link.Send("$PUBX,00,184207.00,3646.21790,N,12152.28101,W,10.800,G3,25.1,30.2,0.120,0.00,0.000,,4.9,6.1,3.8,03,0,0*40\r\n");
+            const string threeSats = "$PUBX,00,184207.00,3646.21790,N,12152.28101,W,10.800,G3,25.1,30.2,0.120,0.00,0.000,,4.9,6.1,3.8,03,0,0*40\r\n";
+            link.Send(threeSats);
             Assert.Equal(-1, gps.getGPSPosition(1));
             Assert.Equal(3, gps.latestPosition.numSats);
             // Within 30 s of a try: the limit of 1 try is reached, then counting starts again.
             Assert.Equal(-2, gps.getGPSPosition(1));
             Assert.Equal(0, gps.getGPSPosition(1));
             Assert.Contains("GPS get position exceeded max number of tries", fixture.Log.ToString());
+            // A fix starts the count of tries again.
+            FieldInfo tryTime = typeof(gpsUBlox).GetField("gpsTryTime", BindingFlags.NonPublic | BindingFlags.Static);
+            tryTime.SetValue(null, new DateTime(1900, 1, 1));
+            link.Send(threeSats);
+            Assert.Equal(-1, gps.getGPSPosition(2));
+            tryTime.SetValue(null, new DateTime(1900, 1, 1));
+            link.Send("$PUBX,00,184133.00,3646.21831,N,12152.28182,W,12.300,G3,4.4,1.5,0.049,0.00,-0.011,,1.6,2.2,2.0,09,0,0*6C\r\n");
+            Assert.Equal(9, gps.getGPSPosition(2));
+            link.Send(threeSats);
+            Assert.Equal(-1, gps.getGPSPosition(2));
+            Assert.Equal(0, gps.getGPSPosition(2));
 
             for (int i = 0; i < 3; i++) link.Send("$GPTXT,01,01,02,ANTSTATUS=OK*3B\r\n");
             gpsUBlox.GPSPosition kept = gps.getPUBX00Position();
-            Assert.Equal("3646.21790\tN", kept.latSB.ToString());
-            Assert.Equal(3, kept.numSats);
+            Assert.Equal("3646.21790\tN", gps.latestPosition.latSB.ToString());
+            Assert.Equal(-1, kept.numSats); // no fix this time
             Assert.Contains("[ERROR] Try Number: 2;  getting GPS Position with PUBX,00", fixture.Log.ToString());
             // The try time back as at power-on, so that another test's first try is not held back.
-            typeof(gpsUBlox).GetField("gpsTryTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new DateTime(1900, 1, 1));
+            tryTime.SetValue(null, new DateTime(1900, 1, 1));
         }
 
         [Fact]
@@ -110,6 +123,12 @@ namespace Tests
                 Assert.InRange(Stubs.Board.LocalClock.Now - gpsTime, TimeSpan.Zero, TimeSpan.FromSeconds(10));
                 Assert.Contains("RTC minus Local Time = ", Private(typeof(SciLogger), "msgFileFooter"));
                 Assert.Contains("Time from GPS <2018; Adjust from RTC: ", fixture.Log.ToString());
+
+                // Blank time fields are no time: local time is taken from the RTC.
+                Stubs.Board.LocalClock.Offset = TimeSpan.Zero;
+                link.Send("$PUBX,04,,,113855.00,1983,18,1930035,-2660.664,43*1D\r\n");
+                gps.synchToGPSTime();
+                Assert.InRange(Stubs.Board.LocalClock.Now - gpsTime, TimeSpan.Zero, TimeSpan.FromSeconds(20));
             }
             finally
             {
@@ -126,6 +145,11 @@ namespace Tests
             Assert.Contains("GPS Sat Status: UBX,03,03,2,U,160", fixture.Log.ToString());
             gps.forceColdstart();
             Assert.True(link.WaitFor("$PUBX,03*30\r\n\xB5\x62\x06\x04\x04\x00\xFF\xB9\x02\x00\xC8\x8F"));
+
+            // A NAV-ORB reply is a binary UBX frame: sync B5 62, class 01, id 34, 8 payload bytes, checksum.
+            link.Send(new byte[] { 0xB5, 0x62, 0x01, 0x34, 0x08, 0x00, 0x10, 0x27, 0, 0, 0x01, 0, 0, 0, 0x75, 0x2D });
+            Assert.Equal(new byte[] { 0xB5, 0x62, 0x01, 0x34 }, gps.getNavOrb().Take(4));
+            Assert.True(link.WaitFor("\xB5\x62\x01\x34\x00\x00\x35\xA0"));
         }
     }
 }

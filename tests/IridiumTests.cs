@@ -73,7 +73,7 @@ namespace Tests
         {
             modem.powerUp();
             Assert.True(MotherBoard.Instance.QueryChannelPower(MotherBoard.ChannelNames.IridiumChannel));
-            Assert.True(link.WaitFor("AT&D0\rAT&K0\rAT+SBDD2\rAT+GSN\r\rAT+SBDC\rATEn=0\rAT+CICCID\r"));
+            Assert.True(link.WaitFor("AT&D0\rAT&K0\rAT+SBDD2\rAT+GSN\r\rAT+SBDC\rATE0\rAT+CICCID\r"));
             Assert.Equal(1, Exchange(NAL_A3LAR.commands.csq, "AT+CSQ\r", "+CSQ:4\r\n\r\nOK\r\n"));
             Assert.Equal(4, NAL_A3LAR.SignalQuality);
 

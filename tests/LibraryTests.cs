@@ -122,25 +122,26 @@ namespace Tests
             {
                 File.WriteAllText("/SD/lib-cfg.xml", "<?xml version=\"1.0\" encoding=\"utf-8\"?><cpf>" +
                     "<item key=\"ParkTimeMin\" value=\"7\" /><item key=\"SBECOMSAMPPERIOD\" value=\"2600\" />" +
-                    "<item key=\"cpmode\" value=\"0\" /><item key=\"bellowslower\" value=\"12.5\" />" +
+                    "<item key=\"cpmode\" value=\"0\" /><item key=\"bellowslower\" value=\"12.125\" />" +
                     "<item key=\"engrlogverb\" value=\"6\" /><item key=\"nosuchkey\" value=\"1\" /></cpf>");
                 Assert.True(MissionConfig.LoadConfig(@"\SD\lib-cfg.xml"));
                 Assert.Equal(7, MissionConfig.MissionParkTimeMinutes);
                 Assert.Equal(2600, MissionConfig.SBE41CommandModeSamplePeriod);
                 Assert.False(MissionConfig.CPMode);
-                Assert.Equal(12.5, MissionConfig.IBFillLowerLimit);
+                Assert.Equal(12.125, MissionConfig.IBFillLowerLimit);
                 Assert.Equal(verb, MissionConfig.EngrLoggerVerbosityLevel); // 6 is above 0..5
                 Assert.Contains("Unknown item present in xml file: nosuchkey", Firmware.EngLog);
                 string text = MissionConfig.ToString();
                 Assert.Contains("MissionParkTimeMinutes:\t7\r\n", text);
-                Assert.Contains("BellowsLowerLimit:\t12.5\r\n", text);
+                Assert.Contains("BellowsLowerLimit:\t12.125\r\n", text);
                 Assert.Contains("CPMode:\tFalse\r\n", text);
 
                 File.Delete("/SD/lib-cfg.xml");
                 Assert.True(MissionConfig.LoadConfig(@"\SD\lib-cfg.xml"));
                 text = File.ReadAllText("/SD/lib-cfg.xml");
                 Assert.Contains("<item key=\"parktimemin\" value=\"7\" />", text);
-                Assert.Contains("<item key=\"bellowslower\" value=\"12.50\" />", text);
+                Assert.Contains("<item key=\"bellowslower\" value=\"12.125\" />", text);
+                Assert.Contains("<item key=\"parkdepth\" value=\"150\" />", text);
                 Assert.Contains("<item key=\"cpmode\" value=\"0\" />", text);
             }
             finally
@@ -171,6 +172,9 @@ namespace Tests
             string log = Firmware.EngLog;
             Assert.Contains("Descend table 0 Pressure, PV, Park Time, sample list: 100, -0.200, 01:00:00, 7\r\n", log);
             Assert.Contains("Ascend table 26 Pressure, PV, Park Time, sample list: 0, 0.100, 00:00:00, 7\r\n", log);
+            // 72..22 by 5, then 17..1 by 2 and the surface.
+            Mission.createStandardMission(72);
+            Assert.Equal(new[] { 3f, 1f, 0f }, Mission.ascendTable.Skip(18).Select(r => r.pressure));
 
             var rows = new Dictionary<Mission.Missions, int> {
                 { Mission.Missions.mission60mHold8, 19 }, { Mission.Missions.missionHoldAt5m, 3 }, { Mission.Missions.mission60mNoHold, 19 },

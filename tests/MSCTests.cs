@@ -95,7 +95,7 @@ namespace Tests
             Assert.Equal(1, result);
             // pH and NO3 posted last, so their post wrote the row; the check still sees both.
             Assert.Equal(1, SciLogger.isPHandNO3Done());
-            Assert.Equal("WT1," + Ctd + "WT2," + Ctd, sent);
+            Assert.Equal("WT1," + Ctd + "ACK\nWT2," + Ctd + "ACK\n", sent);
             string log = Firmware.EngLog.Substring(mark);
             Assert.Contains("[MSC] Post NO3: 27.125", log);
             Assert.Contains("[MSC] Post pH: 7.8123", log);
@@ -139,7 +139,7 @@ namespace Tests
             SciLogger.endSampleCycle();
 
             Assert.Equal(1, result);
-            Assert.Equal("WCTD," + Ctd + "ACK\nMODE,1ACK\nTSMODE,2ACK\nTSSL", sent);
+            Assert.Equal("WCTD," + Ctd + "ACK\nMODE,1ACK\nTSMODE,2ACK\nTSSLACK\n", sent);
             string log = Firmware.EngLog.Substring(mark);
             Assert.Contains("[MSC] Post pH: 7.8123", log);
             Assert.DoesNotContain("Post NO3", log);
@@ -225,6 +225,10 @@ namespace Tests
                 cmd => cmd.EndsWith("W") ? "ACK\r\n" : cmd.EndsWith("BAKE,45") ? "NAK,BAKE,too warm\r\n" : null, out sent));
             Assert.Equal("WBAKE,45", sent);
             Assert.Contains("[MSC] too warm", Firmware.EngLog.Substring(mark));
+            // A query answered with a question mark is read, not checked.
+            Assert.Equal(1, Run(() => msc.SequenceSimple(msc.ReqMode),
+                cmd => cmd.EndsWith("W") ? "ACK\r\n" : cmd.EndsWith("MODE,?") ? "ACK,MODE,?\r\n" : null, out sent));
+            Assert.Equal("WMODE,?", sent);
         }
     }
 }

@@ -73,10 +73,19 @@ namespace Tests
 
             // LPS331: pressure 0x3F5400 = 4150272 / 4096 = 1013.25 hPa; temperature 0xE020 = -8160: 42.5 - 8160 / 480 = 25.5 °C.
             // SHT21: RH 0x6000: 125 x 0.375 - 6 = 40.875 %RH; T 0x6800: 175.72 x 0.40625 - 46.85 = 24.53625 °C.
-            using (HwImage.Local("i2c-0x5D", At(0x28, 0x00, 0x54, 0x3F, 0x20, 0xE0)))
+            using (HwImage.Local("i2c-0x5D", At(0x28, 0x00, 0x00, 0x00, 0x00, 0x00)))
             using (HwImage.Local("i2c-0x40", At(0xE3, 0x68, 0x00, 0x60, 0x00)))
             {
+                // The LPS331 converts a while after the one-shot bit is set, then clears the bit.
+                var lps = (RegisterChip)I2CBus.Chip(0x5D);
+                var conversion = System.Threading.Tasks.Task.Run(() =>
+                {
+                    Assert.True(System.Threading.SpinWait.SpinUntil(() => { lock (lps) return (lps.Registers[0x21] & 1) != 0; }, 20000));
+                    System.Threading.Thread.Sleep(100);
+                    lock (lps) { Array.Copy(new byte[] { 0x00, 0x54, 0x3F, 0x20, 0xE0 }, 0, lps.Registers, 0x28, 5); lps.Registers[0x21] = 0; }
+                });
                 PTHData data = sensor.getPTH(true);
+                conversion.Wait();
                 Assert.Equal(new[] { 1013.25, 25.5, 40.875, 24.53625 }, new[] { data.canPressure, data.canP_Temperature, data.canHumidity, data.canH_Temperature }.Select(v => Math.Round(v, 6)));
                 Assert.Equal(1013.25, SV.canPressure);
                 Assert.Equal(40.875, SV.canHumidity);

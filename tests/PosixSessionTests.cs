@@ -50,10 +50,10 @@ namespace Tests
             link.Send("total 0\r\n$ ");
             Assert.Equal(0, command.Result);
 
-            Task<int> broadcast = Task.Run(() => session.Broadcast("\r\nsurfaced at 36.77N\r\n"));
+            Task<int> broadcast = Task.Run(() => session.Broadcast("\r\nsurfaced at 36.77N\r\nnext dive 18:00\r\n"));
             Assert.True(link.WaitFor("\r\n"));
             link.Send("$ ");
-            Assert.True(link.WaitFor("broadcast surfaced at 36.77N\r\n"));
+            Assert.True(link.WaitFor("broadcast surfaced at 36.77N next dive 18:00\r\n"));
             Assert.Equal(0, broadcast.Result);
 
             Task<int> logout = Task.Run(() => session.Logout());

@@ -132,11 +132,13 @@ namespace Tests
                 // The reset bit (CTRLB 0x01 = 0x02) is read back, then cleared again.
                 Assert.True(em.ResetAccumulators());
                 Assert.Equal(0, ((RegisterChip)I2CBus.Chip(0x6F)).Registers[0x01]);
+                Assert.Equal(2147483648.0 * 16.39543, new EnergyMonitorLTC2946(new I2CDevice.Configuration(0x6F, 20), 0).getMilliSeconds(), 3);
             }
             // No chip answers: NaN and a logged error.
             var absent = new EnergyMonitorLTC2946(new I2CDevice.Configuration(0x67, 20), EnergyMonitorLTC2946.VoltageSource.SensePlus, 0.025, 0.5);
             Assert.True(double.IsNaN(absent.getVolts()));
             Assert.Contains("***ERROR getVolts() executing 2946 Transaction = 0", Firmware.EngLog);
+            Assert.False(absent.ResetAccumulators());
         }
 
         [Fact]
@@ -193,8 +195,9 @@ namespace Tests
                 Assert.Equal(HwImage.BatteryLine, LheBoard.BatteryBank[5].ToString());
                 lhe.PrintBatteryData();
                 Assert.Contains("\t" + HwImage.BatteryLine + "\r\n", Firmware.EngLog);
-                // Mode 0x6080 is neither 0x4000 nor 0xC0: every pack sets both of its bits.
-                Assert.Equal(0xFFF, lhe.BatteryHealth);
+                // Status 0xC0 reads healthy; mode 0x6080 is not 0x4000: every pack sets its low bit,
+                // and pack 3, charging and not read (status 0), its high bit too.
+                Assert.Equal(0x13F, lhe.BatteryHealth);
 
                 byte[] pio1 = ((RegisterChip)I2CBus.Chip(0x21)).Registers, pio2 = ((RegisterChip)I2CBus.Chip(0x20)).Registers;
                 Assert.True(lhe.EnablePumpPower(true));

@@ -133,9 +133,7 @@ namespace HWModules
             // expectedResponse and expectedResponseLength.
             if (waitingForResponse)
             {
-                // A message exactly as long as the expected reply is never compared, so
-                // gotResponse keeps its old value in that case.
-                if (msgLength > expectedResponseLength)
+                if (msgLength >= expectedResponseLength)
                 {
                     gotResponse = false;
                     // Slides the expected bytes across every start position; the last start is

@@ -115,7 +115,8 @@ namespace HWModules {
 
         // EngrLogger dispatches for outbound messages to BT Console
         public void SendLine(StringBuilder sbLineToSend) {
-            IOPort.Write(Encoding.UTF8.GetBytes(sbLineToSend.ToString()), 0, sbLineToSend.Length);
+            byte[] lineBytes = Encoding.UTF8.GetBytes(sbLineToSend.ToString());
+            IOPort.Write(lineBytes, 0, lineBytes.Length);
         }
 
         // EngrLogger dispatches for outbound messages to BT Console
@@ -139,7 +140,9 @@ namespace HWModules {
             // command runs.
             if (lI <= 0) { // CR-termination not found or empty command
                 sbTemp.Clear().Append("Received non-CR terminated Console Command: ");
-                sbTemp.Append(SafeEncoding.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)0x00)-1));
+                int zI = Array.IndexOf(consoleCommandMessage, (byte)0x00);
+                if (zI < 0) zI = consoleCommandMessage.Length;
+                sbTemp.Append(SafeEncoding.GetChars(consoleCommandMessage, 0, zI > 0 ? zI - 1 : 0));
                 EngrLogger.writeToColumns(sbTemp);
             }
             else {

@@ -255,7 +255,7 @@ namespace HWModules
             // Floating-point variant. It also updates t_fine, which the pressure and humidity
             // formulas depend on.
             double var1 = (adc_T / 16384.0 - CalibrationData.dig_T1 / 1024.0) * CalibrationData.dig_T2;
-            double var2 = ((adc_T / 131072.0 - CalibrationData.dig_T1 / 8192.0) * (CalibrationData.dig_T3));
+            double var2 = ((adc_T / 131072.0 - CalibrationData.dig_T1 / 8192.0) * (adc_T / 131072.0 - CalibrationData.dig_T1 / 8192.0)) * CalibrationData.dig_T3;
             t_fine = (int)(var1 + var2);
             double temperature = (var1 + var2) / 5120.0;
             return temperature;

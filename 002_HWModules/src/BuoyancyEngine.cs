@@ -145,7 +145,7 @@ namespace HWModules
         public static StringBuilder sbTemp = new StringBuilder(128);
 
         // short counter to implement when to emit messages
-        static Int16 _debugCounter = 1000;
+        static Int16 _debugCounter = 0;
 
         #region Initialization Methods
 
@@ -216,7 +216,7 @@ namespace HWModules
                 if (MissionConfig.DebuggerVerbosityLevel > 2 && ++_debugCounter == 1000) {
                     _debugCounter = 0;
                     sbTemp.Clear().Append(DateTime.Now.ToString());
-                    sbTemp.Append(",Bellows Position,").Append(bellowsPosition.ToString("d2"));
+                    sbTemp.Append(",Bellows Position,").Append(bellowsPosition.ToString("f2"));
                     sbTemp.Append(",ADC,").Append(adcValue.ToString());
                     Debug.Print(sbTemp.ToString());
                 }
@@ -320,7 +320,7 @@ namespace HWModules
         public bool increaseBuoyancy(int jogVelocityCPS, bool checkBellowsPosition = true) {
             if (checkBellowsPosition) {
                 bellowsPosition = getBellowsPositionStringPot();
-                if (bellowsPosition < MissionConfig.IBFillLowerLimit) { // lower limit
+                if (bellowsPosition < MissionConfig.IBFillLowerLimit || double.IsNaN(bellowsPosition)) { // lower limit, or no reading
                     pumpMotor.stopMotor();
                     EngrLogger.writeToColumns("[ERROR] Elmo.increasingBuoyancy: Bellows at lower limit");
                     return false;
@@ -344,7 +344,7 @@ namespace HWModules
         /// <summary>Attempts to decrease Buoyancy, sets bellows direction if at upper fill limit</summary>
         public bool decreaseBuoyancy(int jogVelocityCPS) {
             bellowsPosition = getBellowsPositionStringPot();
-            if (bellowsPosition > MissionConfig.IBFillUpperLimit) { // upper limit
+            if (bellowsPosition > MissionConfig.IBFillUpperLimit || double.IsNaN(bellowsPosition)) { // upper limit, or no reading
                 pumpMotor.stopMotor();
                 EngrLogger.writeToColumns("[ERROR] Elmo.decreaseBuoyancy: Bellows at upper limit");
                 return false;

@@ -72,9 +72,9 @@ namespace HWModules
             int i = 0;
             for (; i < 1000; i++)
             {
-                // The loop stops on the first transaction that succeeds; the returned register
-                // byte itself is not checked.
-                if (Execute(xActions2Bytes, 1000) != 0)
+                // The loop stops once a status read shows the one-shot bit cleared: the conversion
+                // is done.
+                if (Execute(xActions2Bytes, 1000) != 0 && (I2CReturnByte1[0] & 0x01) == 0)
                     break;
                 Thread.Sleep(1);
             }

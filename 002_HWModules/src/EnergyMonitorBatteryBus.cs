@@ -52,7 +52,7 @@ namespace HWModules
                 // final phase cannot push the float into recovery mode.
                 if (SV.CurrentState != CPFStates.EndMission)
                 {
-                    if (emData.voltage < busVoltageEndMissionThreshold)
+                    if (emData.volts < busVoltageEndMissionThreshold)
                         underVoltageError.logError();
                 }
                 return emData;

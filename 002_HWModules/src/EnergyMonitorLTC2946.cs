@@ -242,10 +242,14 @@ namespace HWModules
 		{
             //Default source = Adin
             Source = VoltageSource.Adin;
-            // This constructor sets only the volts and milliamp scales. The power, time, charge
-            // and energy scales keep their default of zero.
+            // The power, time, charge and energy scales follow from the volts and milliamp scales,
+            // as in the other constructor.
             milliAmpsPerLSB = 0.5;
             voltsPerLSB = 0.009828;
+            uWattsPerLSB = milliAmpsPerLSB * voltsPerLSB;
+            milliSecondsPerLSB = 16.39543;
+            uCoulombsPerLSB = milliAmpsPerLSB * milliSecondsPerLSB;
+            milliJoulesPerLSB = milliAmpsPerLSB * voltsPerLSB * milliSecondsPerLSB;
 
             if (Source == VoltageSource.Adin)
             {
@@ -711,7 +715,7 @@ namespace HWModules
 
             if (_xActionReturn == 0)
             {
-
+                return false;
             }
             else
             {                
@@ -729,7 +733,7 @@ namespace HWModules
 
             if ( _xActionReturn == 0)
             {
-
+                return false;
             }
             else
             {                

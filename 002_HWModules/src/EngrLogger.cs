@@ -145,8 +145,8 @@ namespace HWModules
 
             sdVol = new VolumeInfo("\\SD");
 
-            // This is set without checking the card, so the SDMounted test at the end of init
-            // always takes the success branch.
+            // This is set without checking the card; the test at the end of init asks whether the
+            // log file opened.
             SDMounted = true;
 
             // The directory must exist before openNewEngFile, because the file path is built from
@@ -202,7 +202,7 @@ namespace HWModules
             sbTemp.Append(BuoyancyEngine.PlatVel.h.ToString());
             writeToColumns(sbTemp);
   
-            if (SDMounted)
+            if (SDMounted && engFileOpen)
             {
                 sbTemp.Clear().Append("Engr Logger Initialized");
                 // Verbosity 1 meets the setpoint, so this line is also echoed to the console.
@@ -384,17 +384,15 @@ namespace HWModules
                 if (SDMounted)
                 {
                     // writeArray is fixed at 4096 bytes. A record whose UTF-8 size is larger makes
-                    // the copy throw, and the outer catch then handles it. The copy length is
-                    // sbWrite.Length, a count of characters, so a record with multi-byte
-                    // characters is cut short in the file.
+                    // the copy throw, and the outer catch then handles it.
                     Array.Clear(writeArray, 0, writeArray.Length);
-                    Array.Copy(Encoding.UTF8.GetBytes(sbWrite.ToString()), writeArray, 
-                               sbWrite.Length);
+                    byte[] recordBytes = Encoding.UTF8.GetBytes(sbWrite.ToString());
+                    Array.Copy(recordBytes, writeArray, recordBytes.Length);
                     try
                     {
                         // If the file was never opened, or has been closed, this write throws and
                         // the line goes only to the console and the debug output.
-                        engrLogFile.Write(writeArray, 0, sbWrite.Length);
+                        engrLogFile.Write(writeArray, 0, recordBytes.Length);
                         // Console echo happens only after a successful file write and only when
                         // the caller's verbosity reaches the setpoint. The one-argument overload
                         // passes 1, which meets the setpoint of 1.
@@ -592,6 +590,7 @@ namespace HWModules
             {
                 sbTemp.Clear().Append(ex);
                 if (SendConsoleLine != null) SendConsoleLine(sbTemp);
+                if (engrLogFile != null) engrLogFile.Close();
                 engFileOpen = false;
             }
 

@@ -105,8 +105,8 @@ namespace HWModules
                 // of one that has not been processed yet. A text longer than 512 bytes makes the
                 // copy throw.
                 Array.Clear(_msgQEntry.byteArray, 0, _msgQEntry.byteArray.Length);
-                Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()), _msgQEntry.byteArray,
-                           sbTemp.Length);
+                byte[] textBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
+                Array.Copy(textBytes, _msgQEntry.byteArray, textBytes.Length);
 
                 _msgQEntry.errorCode = 101;
                 _messageQueue.Enqueue(_msgQEntry);

@@ -24,8 +24,8 @@ namespace HWModules
             Random r = new Random();
             byte[] bytesToWrite = new byte[10];
             r.NextBytes(bytesToWrite);
-            fs.Write(bytesToWrite, 0 ,bytesToWrite.Length);
-            fs.Close();
+            try { fs.Write(bytesToWrite, 0 ,bytesToWrite.Length); }
+            finally { fs.Close(); }
             storage.FlushBuffers();
             try
             {
@@ -61,9 +61,12 @@ namespace HWModules
             Random r = new Random();
             byte[] bytesToWrite = new byte[65536];
             r.NextBytes(bytesToWrite);
-            for (int i = numwrites; i > 0; i--)
-                fs.Write(bytesToWrite, 0, bytesToWrite.Length);
-            fs.Close();
+            try
+            {
+                for (int i = numwrites; i > 0; i--)
+                    fs.Write(bytesToWrite, 0, bytesToWrite.Length);
+            }
+            finally { fs.Close(); }
         }
     }
 }

@@ -308,7 +308,7 @@ namespace HWModules
             // destination array. Unread bytes are then shifted down so the oldest byte stays at
             // index 0. Example: 10 buffered, read 4 moves bytes 4..9 to 0..5 and leaves
             // BytesToRead at 6.
-            if (count <= 0 || offset > BytesToRead) return 0;
+            if (count <= 0 || offset > buffer.Length) return 0;
             if (count > BUFFSIZE) count = BUFFSIZE - offset;
             lock(_rwLock)
             {
@@ -326,7 +326,7 @@ namespace HWModules
         /// <summary>
         /// Returns the byte at the top of the receive buffer
         /// </summary>
-        /// <returns>the next byte</returns>
+        /// <returns>the next byte, or 0 when none is buffered</returns>
         public byte ReadByte()
         {
             // Takes the oldest byte and shifts the rest down one place, so each call costs a copy
@@ -334,6 +334,7 @@ namespace HWModules
             byte val;
             lock(_rwLock)
             {
+                if (BytesToRead == 0) return 0;
                 val = _inBuff[0];
                 BytesToRead--;
                 Array.Copy(_inBuff, 1, _inBuff, 0, BytesToRead);

@@ -227,7 +227,7 @@ namespace HWModules
                     if (BatteryBank[i].BatteryMode != 0x4000)
                         ec |= (ushort)(1 << i);
 
-                    if (BatteryBank[i].BatteryStatus != 0xE0 || BatteryBank[i].BatteryMode != 0xC0)
+                    if (BatteryBank[i].BatteryStatus != 0xE0 && BatteryBank[i].BatteryStatus != 0xC0)
                         ec |= (ushort)(1 << (i + 6));
 
                 }

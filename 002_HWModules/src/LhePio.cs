@@ -52,9 +52,9 @@ namespace HWModules
             // byte from it.
             _transactions[1] = CreateReadTransaction(_readBytes);
 
-            // Execute returns the number of bytes transferred, and 0 is treated as failure. A
-            // partial transfer still counts as success.
-            if (Execute(_transactions, I2CTimeout) == 0)
+            // Execute returns the number of bytes transferred; anything short of the command byte
+            // and the register byte is a failure.
+            if (Execute(_transactions, I2CTimeout) < _writeByte.Length + _readBytes.Length)
                 return false;
 
             switch (command)

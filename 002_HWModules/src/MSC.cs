@@ -222,13 +222,15 @@ namespace HWModules
             // STEP 2: Initialize UART shell
             _port = new ExarUart(id, ProcessMessage, portName, baudRate, parity, dataBits, stopBits, readTimeout, writeTimeout, useSTX, inSTX);
 
+            // Created before the port opens, as ProcessMessage logs each record through it.
+            _sbTemp   = new StringBuilder();
+
             // STEP 3: Open communications port & start receiving
             _port.Open();
 
             // Initialize OutBuffer
             _outBytes  = new byte[128];
             _outLength = 0;
-            _sbTemp   = new StringBuilder();
             _cmdWaitSpan = _cmdWaitSpanReg;
             
         }
@@ -440,7 +442,8 @@ namespace HWModules
                     // they are routed as SendLastData.
                     LastCommand = ResponseCmd.SendLastData;
 
-                    ProcessResponse(record.byteArray, _lastResponse, LastCommand);
+                    if (ProcessResponse(record.byteArray, _lastResponse, LastCommand))
+                        _needToSendAck = true;
                     break;
 
                 case ResponseCode.Error:
@@ -549,7 +552,7 @@ namespace HWModules
                 // also counts as failure.
                 case ResponseCode.Ack: // $ACK,MODE,0,0*ID\r
                     // Check for NULL response
-                    if (bytes[8] == (byte)'?') return false;
+                    if (bytes[9] == (byte)'?') return false;
 
                     if (Utils.getField(bytes, (byte)',', 2, ref _parseBuff) > 0)
                     {
@@ -638,7 +641,7 @@ namespace HWModules
                 // reply to count as accepted.
                 case ResponseCode.Ack: // $ACK,SPECTRA,wl_begin,wl_end*ID\r
                     // Check for NULL response
-                    if (bytes[11] == (byte)'?') return false;
+                    if (bytes[12] == (byte)'?') return false;
 
                     // Check for WHptStart matching up...
                     if (Utils.getField(bytes, (byte)',', 2, ref _parseBuff) > 0)
@@ -682,7 +685,7 @@ namespace HWModules
                 // the reply are not checked.
                 case ResponseCode.Ack: // $ACK,FIT,wl_begin,wl_end,1,292.1800,g*ID\r
                     // Check for NULL response
-                    if (bytes[7] == (byte)'?') return false;
+                    if (bytes[8] == (byte)'?') return false;
 
                     // Check for WHptStart matching up...
                     if (Utils.getField(bytes, (byte)',', 2, ref _parseBuff) > 0)
@@ -727,7 +730,7 @@ namespace HWModules
                 // 12.3456 accepts any echo from 12.2456 to 12.4456.
                 case ResponseCode.Ack: // $ACK,CTD,timestamp,temp,sal,depth*ID\r
                     // Check for NULL response
-                    if (bytes[7] == (byte)'?') return false;
+                    if (bytes[8] == (byte)'?') return false;
 
                     // Check for Time matching up...
                     if (Utils.getField(bytes, (byte)',', 2, ref _parseBuff) > 0)
@@ -791,7 +794,7 @@ namespace HWModules
                 // reply to ReqRTC therefore succeeds only if the clock still reads that value.
                 case ResponseCode.Ack: // $ACK,RTC,posix_time,wl_begin,wl_end) ...*ID\r
                     // Check for NULL response
-                    if (bytes[7] == (byte)'?') return false;
+                    if (bytes[8] == (byte)'?') return false;
 
                     // Check for Time matching up...
                     if (Utils.getField(bytes, (byte)',', 2, ref _parseBuff) > 0)
@@ -919,6 +922,7 @@ namespace HWModules
         /// Reuses one StringBuilder for every call, so the returned string must be used before the
         /// next call.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private string UtfString(byte[] bytes)
         {
             _sbTemp.Clear().Append(Encoding.UTF8.GetChars(bytes));
@@ -1388,10 +1392,10 @@ namespace HWModules
             {
                 switch (PHandN3ModeNum)
                 {
-                    // States and Sequence Numbers are a little off here
                     case 0:
                         EngrLogger.writeToColumns("Starting ISUS sample");
-                        goto case 2;
+                        PHandN3ModeNum = 1;
+                        goto case 1;
                     case 1:
                         if (SequenceSample(SampleMode.ISUS) == 1)
                         {
@@ -1400,7 +1404,8 @@ namespace HWModules
                         return 0;
                     case 2:
                         EngrLogger.writeToColumns("Starting pH sample");
-                        goto case 4;
+                        PHandN3ModeNum = 3;
+                        goto case 3;
                     case 3:
                         if (SequenceSample(SampleMode.DuraFET) == 1)
                         {
@@ -1646,9 +1651,10 @@ namespace HWModules
                     {
                         // EOF may arrive while the wait is still open, because EOF does not match
                         // the expected SendError. It is therefore also checked here so the
-                        // download can finish.
+                        // download can finish, and the open wait is closed.
                         if (_lastResponse == ResponseCode.Eof)
                         {
+                            _wfrState = WfrState.IdleNoState;
                             _dlSequence = -1;
                             return 1;
                         }

@@ -63,6 +63,9 @@ namespace HWModules
                 ascendTable[j].sampleList = 7;  //Sample pressure, T, S (do not log)
                 ascendTable[j].parkTime = new TimeSpan(0, 0, 0);
             }
+            // A depth that is not a multiple of 5 steps past the surface or stops short of it; the
+            // last step is the surface.
+            ascendTable[ascendTable.Length - 1].pressure = 0;
 
             SV.RecoveryMode = recoveryMode;
             SV.MaxProfiles = stdMaxProfiles;

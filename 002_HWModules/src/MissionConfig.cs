@@ -59,7 +59,7 @@ namespace HWModules
         private static readonly DoubleLimits DeanchorPressureMinimumLimits = new DoubleLimits() { Min = 0.1, Max = 10};
         private static readonly IntLimits ParkMinuteLimits = new IntLimits() { Max = 1000, Min = 0 };
         private static readonly IntLimits ParkHourLimits = new IntLimits() { Max = 100, Min = 0 };
-        private static readonly DoubleLimits ParkDepthLimits = new DoubleLimits() { Max = 125, Min = 0 };
+        private static readonly DoubleLimits ParkDepthLimits = new DoubleLimits() { Max = 150, Min = 0 };
 
 
         // Private Fields
@@ -793,9 +793,8 @@ namespace HWModules
 
         private static void AddItemToXml(XmlWriter writer, string key, double value)
         {
-            // "F2" keeps two decimals, so a reload does not give back every value exactly. The
-            // intercept 18.706119 is written as 18.71 and AnchorVelocityLimit 0.025 as 0.03.
-            AddItemToXml(writer, key, value.ToString("F2"));
+            // Written with plain ToString, as the integers are, so a reload gives the value back.
+            AddItemToXml(writer, key, value.ToString());
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace HWModules
         private static readonly byte[] a3laD0 = Encoding.UTF8.GetBytes("AT&D0\r");
         private static readonly byte[] setFactoryDefault = Encoding.UTF8.GetBytes("AT&F0\r");
         private static readonly byte[] baEscapeSeq = Encoding.UTF8.GetBytes("+");
-        private static readonly byte[] noEcho = Encoding.UTF8.GetBytes("ATEn=0\r");
+        private static readonly byte[] noEcho = Encoding.UTF8.GetBytes("ATE0\r");
         private static readonly byte[] a3laK0 = Encoding.UTF8.GetBytes("AT&K0\r");
         private static readonly StringBuilder sbTemp = new StringBuilder(2000);
 

@@ -391,8 +391,8 @@ namespace HWModules
 
         /// <summary>
         /// Each fast-pressure cycle is fp, then CRLF, then a pause. A PTS request is served as one
-        /// extra step after a completed cycle. A due time of 0 runs the next callback at once, and
-        /// the period only spaces the calls after that.
+        /// extra step after a completed cycle. Each step re-arms the timer with its pause as the due
+        /// time, so the next callback waits that long.
         /// </summary>
         private void SBE41CommandModeTimerCallback(object state)
         {
@@ -409,7 +409,7 @@ namespace HWModules
                 }
                 else
                 {
-                    SBE41Timer.Change(0, 10000);
+                    SBE41Timer.Change(10000, 10000);
                     SBE41TimerStopped = false;
                 }
             }
@@ -420,12 +420,12 @@ namespace HWModules
                     case 0:
                         sendFastPressure();
                         timerState = 1;
-                        SBE41Timer.Change(0, 1000);
+                        SBE41Timer.Change(1000, 1000);
                         break;
                     case 1:
                         sendCRLF();
                         timerState = 2;
-                        SBE41Timer.Change(0, 500);
+                        SBE41Timer.Change(500, 500);
                         break;
                     // The cycle returns to state 0 before any stop check, so a restarted timer
                     // always begins with a fast-pressure request.
@@ -445,7 +445,7 @@ namespace HWModules
                         }
                         else
                         {
-                            SBE41Timer.Change(0, 1500);
+                            SBE41Timer.Change(1500, 1500);
                             SBE41TimerStopped = false;
                         }
                         break;

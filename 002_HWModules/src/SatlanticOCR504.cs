@@ -20,11 +20,11 @@ namespace HWModules
 
         static byte[] stopFreeRun = new byte[] { 0x13 };
         static byte[] pollSample = new byte[] { 0x20 };
-        static byte[] autoTelemetryOff = UTF8Encoding.UTF8.GetBytes("set initat off");
-        static byte[] networkModeOff = UTF8Encoding.UTF8.GetBytes("set netmode off");
-        static byte[] averageOff = UTF8Encoding.UTF8.GetBytes("set avg off");
-        static byte[] frametypeShort = UTF8Encoding.UTF8.GetBytes("set frametype short");
-        static byte[] calOn = UTF8Encoding.UTF8.GetBytes("set Cal On");
+        static byte[] autoTelemetryOff = UTF8Encoding.UTF8.GetBytes("set initat off\r\n");
+        static byte[] networkModeOff = UTF8Encoding.UTF8.GetBytes("set netmode off\r\n");
+        static byte[] averageOff = UTF8Encoding.UTF8.GetBytes("set avg off\r\n");
+        static byte[] frametypeShort = UTF8Encoding.UTF8.GetBytes("set frametype short\r\n");
+        static byte[] calOn = UTF8Encoding.UTF8.GetBytes("set Cal On\r\n");
 
         static StringBuilder sbTemp2 = new StringBuilder(128);
         static readonly StringBuilder radiometerHeader = new StringBuilder("Radiometer Message");
@@ -125,7 +125,6 @@ namespace HWModules
             if (Array.IndexOf(qRecord.byteArray, (byte)0x09) > -1)
             {
                 sbTemp.Clear();
-                // Shares sbTemp with the receive handler, which appends to it without clearing.
                 sbTemp.Append(UTF8Encoding.UTF8.GetChars(qRecord.byteArray));
                 try { sbTemp.Replace('\t', ','); }
                 catch
@@ -163,11 +162,11 @@ namespace HWModules
             // next event.
             if (count > txBytes.Length) count = txBytes.Length;
             if (count > 0) SP.Read(txBytes, 0, count);
-            // Decodes the whole 1024-byte buffer, including unread trailing zeros, and appends
-            // without clearing, so sbTemp grows across events.
-            sbTemp.Append(SafeEncoding.GetChars(txBytes));
-            EngrLogger.writeToColumns("Got OCR504 Line: " + sbTemp.ToString());
-            Debug.Print("Got OCR504 Line: " + sbTemp.ToString());
+            // Only the bytes read in this event are decoded, into a local string, so sbTemp is
+            // left to processMessage.
+            string line = new string(SafeEncoding.GetChars(txBytes, 0, count));
+            EngrLogger.writeToColumns("Got OCR504 Line: " + line);
+            Debug.Print("Got OCR504 Line: " + line);
         }
     }
 }

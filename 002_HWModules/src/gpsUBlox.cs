@@ -112,7 +112,8 @@ namespace HWModules
                     if (year >= 2018)
                     {
                         //Set system clock and RTC to UTC from gps (GPS returns time in UTC)
-                        pubx04DateTime = new DateTime(year, month, day, hh, mm, ss);
+                        try { pubx04DateTime = new DateTime(year, month, day, hh, mm, ss); }
+                        catch { Utility.SetLocalTime(RealTimeClock.GetDateTime()); break; }
                         Utility.SetLocalTime(pubx04DateTime);
                         RealTimeClock.SetDateTime(pubx04DateTime);
                         RealTimeClock.GetDateTime();
@@ -140,7 +141,7 @@ namespace HWModules
         /// <summary>
         /// Non-blocking retry step meant to be called again and again. It returns the satellite
         /// count on success, -1 after a failed try, 0 while waiting for the 30 s gap, and -2 once
-        /// maxNumTries is used up. On -2 the counter is reset.
+        /// maxNumTries is used up. On success or -2 the counter is reset.
         /// </summary>
         public int getGPSPosition(int maxNumTries)
         {
@@ -159,6 +160,7 @@ namespace HWModules
                 // position.
                 if (gpsPosition.numSats >= 4)
                 {   //Gottem
+                    gpsTryNum = 0;
                     return gpsPosition.numSats;
                 }
                 else

@@ -155,9 +155,9 @@ namespace SWModules
 
       StringBuilder txt = new StringBuilder("broadcast ");
 
-      // Only CR and LF at the ends are trimmed, so the message does not end the command line
-      // early.
-      txt.Append(msg.Trim(_trimChars));
+      // CR and LF at the ends are trimmed and those inside become spaces, so the message stays
+      // on the one command line.
+      txt.Append(msg.Trim(_trimChars)).Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
       txt.Append("\r\n");
       Debug.Print("Broadcasting Message: " + txt);
       writeLine(txt.ToString());
@@ -262,8 +262,8 @@ namespace SWModules
             Debug.Print("Sending UserName: " + _username);
             writeLine(_username + "\r");
 
-            // Only login prompts and errors count toward MAXLOGINS; password prompts do not, so a
-            // host that keeps asking for the password keeps the loop going.
+            // Login prompts, password prompts and errors all count toward MAXLOGINS, so a host
+            // that keeps asking again ends the loop.
             _loginatt++;
             break;
 
@@ -272,6 +272,7 @@ namespace SWModules
             Debug.Print("GOT PASSWORD PROMPT");
             Debug.Print("Sending Password.");
             writeLine(_password + "\r");
+            _loginatt++;
 
             break;
 

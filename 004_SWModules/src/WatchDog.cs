@@ -51,7 +51,9 @@ namespace SWModules
         sbTemp.Append(" Watch dog handler main thread last cycle time = ");
         sbTemp.Append(lastCycleTime.ToString());
 
-        long last = lastCycleTime.Ticks;
+        long last;
+        // Read under the setter's lock, so the 64-bit time is never seen half written.
+        lock (typeof(WatchDog)) last = lastCycleTime.Ticks;
         long now = Utility.GetMachineTime().Ticks;
         long timeout = mainThreadWDTimeout.Ticks;
 

@@ -128,7 +128,7 @@ namespace GPSParser
             {
                 System.Array.Clear(returnField, 0, returnField.Length);
                 // Each field is copied into a 16-byte buffer, so longer fields are cut at 16 bytes
-                // and shorter ones keep trailing zero bytes, which GetChars turns into '\0' chars.
+                // and shorter ones keep trailing zero bytes, where GetChars stops decoding.
                 getField(inBytes, comma, 2, ref returnField);
                 position.gpsTimeOfFix.Clear();
                 position.gpsTimeOfFix.Append(GetChars(returnField));
@@ -287,7 +287,7 @@ namespace GPSParser
                     if (inSB[i] == token || (inSB[i] == '\n') || (inSB[i] == '\r'))
                         return outputIndx;
                     returnField.Append(inSB[i]);
-                    if (outputIndx >= returnField.Length)
+                    if (++outputIndx >= returnField.MaxCapacity)
                         return outputIndx;
                 }
             }

@@ -105,7 +105,7 @@ namespace CPF {
                 sbTemp.Append(numTrys.ToString());
                 EngrLogger.writeToColumns(sbTemp);
 
-                // With maxRetries 3 the call fails on the fourth timed-out poll.
+                // With maxRetries 3 the call fails when the fourth retry period runs out.
                 if (numTrys > currentCR.maxRetries) {
                     sbTemp.Clear();
                     sbTemp.Append(SafeEncoding.GetChars(currentCR.command));
@@ -117,6 +117,9 @@ namespace CPF {
                     Array.Clear(parsedResponse, 0, parsedResponse.Length);
                     return -1;
                 }
+                // Send the command again and wait a whole retry period for its response.
+                baseIOPort.Write(currentCR.command, 0, currentCR.command.Length);
+                CRStartTime = DateTime.Now;
             }
             return 0; //still waiting
         }

@@ -1730,7 +1730,7 @@ namespace HWModules
                 SV.CurrentState == CPFStates.AscendPumpOn || SV.CurrentState == CPFStates.CPFlush || SV.CurrentState == CPFStates.DescendToDepth ||
                 SV.CurrentState == CPFStates.OnSurface)
             {
-                if (currentPressure > maxPressureThisProfile) maxPressureThisProfile = currentPressure; // if property isn't set it will be forced to double.NaN
+                if (currentPressure > maxPressureThisProfile || double.IsNaN(maxPressureThisProfile)) maxPressureThisProfile = currentPressure; // NaN until the profile's first pressure
             }
         }
 

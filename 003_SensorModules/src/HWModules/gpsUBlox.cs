@@ -149,7 +149,9 @@ namespace HWModules
                     if (year >= 2018)
                     {
                         //time of valid position from GPS
-                        pubx04DateTime = new DateTime(year, month, day, hour, minute, second);  // though second can be fractional, skip this now
+                        // Blank or partial fields give no date: taken as a bad response.
+                        try { pubx04DateTime = new DateTime(year, month, day, hour, minute, second); }  // though second can be fractional, skip this now
+                        catch { Utility.SetLocalTime(RealTimeClock.GetDateTime()); continue; }
 
                         // Synchronize the local time to the given GPS time.
                         GPSminusLocalTimeSpan = pubx04DateTime - DateTime.Now;  //calculate before setting time - not sure this is all that important to know
@@ -236,6 +238,7 @@ namespace HWModules
                     latestPosition.gpsTTFF = DateTime.Now - gpsPowerupTime;
 
                     EngrLogger.writeToColumns("Succesful GPS getPosition");
+                    gpsTryNum = 0;
                     return gpsPosition.numSats;
                 }
                 else //got position, but there are too few sats; set try time and retry num and return 
@@ -286,6 +289,7 @@ namespace HWModules
         public gpsUBlox.GPSPosition getPUBX00Position()
         {
             const int maxTries = 3;
+            bool gotPUBX00 = false;
 
             for (int t = 0; t < maxTries;  t++)
             {
@@ -299,12 +303,13 @@ namespace HWModules
                 pubx00ReturnSB.Append(SafeEncoding.GetChars(pubx00ReturnBytes));
 
                 // Parsing happens only when the response holds "UBX,00". Otherwise latestPosition
-                // keeps its older values.
+                // keeps its older values, and the position returned has numSats -1.
                 if (Arrays.Contains(pubx00ReturnBytes, bytesPUBX00) >= 0)
                 {
 
                     sbTemp.Clear();
                     parsePUBX00(pubx00ReturnBytes, ref latestPosition);
+                    gotPUBX00 = true;
                     break; //done with loop; PUBX00 bytes available and parsed
                 }
                 else
@@ -316,6 +321,12 @@ namespace HWModules
             }//end for tries to get PUBX00 message
             sbTemp.Clear().Append("Got Position: lat = ").Append(latestPosition.latSB).Append("  lon = ").Append(latestPosition.lonSB).Append("   num sats = ").Append(latestPosition.numSats.ToString());
             EngrLogger.writeToColumns(sbTemp);
+            if (!gotPUBX00)
+            {
+                GPSPosition noFix = latestPosition;
+                noFix.numSats = -1;
+                return noFix;
+            }
             return latestPosition;
         }//end getPUBX00Position method
 
@@ -656,12 +667,12 @@ namespace HWModules
                     }
                     else 
                     {
-                        // Bytes before the first 0x55 ('U') are dropped. This also drops the
-                        // leading '$', so a stored message starts at the 'U' of "$PUBX", and the
-                        // header checks look for "UBX,0n" without the '$'.
+                        // Bytes before the first 0x55 ('U') or UBX sync byte 0xB5 are dropped. This
+                        // also drops the leading '$', so a stored message starts at the 'U' of
+                        // "$PUBX", and the header checks look for "UBX,0n" without the '$'.
                         if (bytesRead == 0)
                         {
-                            if (ffValue[0] == 0x55)  //start byte expected
+                            if (ffValue[0] == 0x55 || ffValue[0] == 0xB5)  //start byte expected
                             {
                                 evk7Bytes[bytesRead] = ffValue[0];
                                 bytesRead++;

@@ -231,9 +231,8 @@ namespace SensorModules
                 // The buffer is zeroed first so no bytes from the earlier content are left past
                 // the rewritten text.
                 Array.Clear(qRecord.byteArray, 0, qRecord.byteArray.Length);
-                // The copy length is the character count, not the byte count, which only matches
-                // while every character is single-byte.
-                Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()), qRecord.byteArray, sbTemp.Length);
+                byte[] recordBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
+                Array.Copy(recordBytes, qRecord.byteArray, recordBytes.Length);
             }
 
             // A NaN pressure means no valid reading yet, so the pressure column is left out rather

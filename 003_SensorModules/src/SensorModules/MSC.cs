@@ -374,7 +374,9 @@ namespace SensorModules
                     // SendLastData here completes a ReqLastRecord or T1/T2 wait before the record
                     // is parsed.
                     LastCommand = ResponseCmd.SendLastData;
-                    ProcessResponse(record.byteArray, _lastResponse, LastCommand);
+                    // A posted record is acknowledged, as an accepted echo is.
+                    if (ProcessResponse(record.byteArray, _lastResponse, LastCommand))
+                        _needToSendAck = true;
                     break;
                 case ResponseCode.Error:
                     LastCommand = ResponseCmd.SendError;
@@ -550,7 +552,7 @@ namespace SensorModules
                 case ResponseCode.Ack:
                     // A query reply has a question mark at this offset instead of a value. It is
                     // only read, never checked or acknowledged.
-                    if (bytes[8] == '?') // Requested ID, Don't Error Check
+                    if (bytes[9] == '?') // Requested ID, Don't Error Check
                         return false;
 
                     if (Utils.getField(bytes, comma, 2, ref _parseBuff) > 0)
@@ -653,9 +655,9 @@ namespace SensorModules
             switch (code)
             {
                 case ResponseCode.Ack:
-                    // The question-mark offset depends on the command name length. Here it is 11,
-                    // four bytes past the offset used for the shorter names.
-                    if (bytes[11] == '?') // Requested ID, Don't Error Check
+                    // The question-mark offset depends on the command name length. Here it is 12,
+                    // four bytes past the offset used for the three-letter names.
+                    if (bytes[12] == '?') // Requested ID, Don't Error Check
                         return false;
                     if (Utils.getField(bytes, comma, 2, ref _parseBuff) > 0)
                     {
@@ -696,8 +698,8 @@ namespace SensorModules
             switch (code)
             {
                 case ResponseCode.Ack:
-                    // Fit uses the same question-mark offset, 7, as CTD and RTC.
-                    if (bytes[7] == '?') // Requested ID, Don't Error Check
+                    // Fit uses the same question-mark offset, 8, as CTD and RTC.
+                    if (bytes[8] == '?') // Requested ID, Don't Error Check
                         return false;
                     if (Utils.getField(bytes, comma, 2, ref _parseBuff) > 0)
                     {
@@ -737,7 +739,7 @@ namespace SensorModules
             switch (code)
             {
                 case ResponseCode.Ack:
-                    if (bytes[7] == '?') // Requested ID, Don't Error Check
+                    if (bytes[8] == '?') // Requested ID, Don't Error Check
                         return false;
 
                     if (Utils.getField(bytes, comma, 2, ref _parseBuff) > 0)
@@ -807,7 +809,7 @@ namespace SensorModules
             switch (code)
             {
                 case ResponseCode.Ack:
-                    if (bytes[7] == '?') // Requested ID, Don't Error Check
+                    if (bytes[8] == '?') // Requested ID, Don't Error Check
                         return false;
 
                     // The time echo must equal the exact value stored by SetRTC. A reply to ReqRTC
@@ -1864,6 +1866,7 @@ namespace SensorModules
                     // polled until Eof arrives.
                     if (_lastResponse == ResponseCode.Eof)
                     {
+                        _wfrState = WfrState.Start;
                         _configSequence++;
                     }
 
@@ -1911,6 +1914,7 @@ namespace SensorModules
                         break;
                     if (_lastResponse == ResponseCode.Eof)
                     {
+                        _wfrState = WfrState.Start;
                         _configSequence = -1;
                         return 1;
                     }
@@ -1968,6 +1972,8 @@ namespace SensorModules
 
                     if (_lastResponse == ResponseCode.Eof)
                     {
+                        // The wait for an error record is still open: it is closed here.
+                        _wfrState = WfrState.Start;
                         _dlSequence = -1;
                         return 1;
                     }

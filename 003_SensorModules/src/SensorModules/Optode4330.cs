@@ -140,9 +140,7 @@ namespace SensorModules
 
             if (waitingForResponse)
             {
-                // Strictly greater: a reply exactly as long as the expected bytes is never
-                // matched, and gotResponse keeps its previous value.
-                if (msgLength > expectedResponseLength)
+                if (msgLength >= expectedResponseLength)
                 {
                     int Ni;
                     int Nj;

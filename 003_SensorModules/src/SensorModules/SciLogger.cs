@@ -535,9 +535,8 @@ namespace SensorModules {
             sbTemp.Append(flbbSB).Append((char)tab);
             sbTemp.Append(radiometerSB);
             sbTemp.Append("\r\n");
-            // The byte count is the character count, which is only correct while the row is
-            // single-byte text.
-            msgFile.Write(Encoding.UTF8.GetBytes(sbTemp.ToString()), 0, sbTemp.Length);
+            byte[] rowBytes = Encoding.UTF8.GetBytes(sbTemp.ToString());
+            msgFile.Write(rowBytes, 0, rowBytes.Length);
             msgFile.Flush();
             EngrLogger.Comment("Sending 2nd Optode.doSample to test time response");
             optode1.doSample();
@@ -845,11 +844,13 @@ namespace SensorModules {
             string l;
             while ((l = f.ReadLine()) != null)
                 Debug.Print(l);
+            f.Close();
 
             Debug.Print("ISUS FILE:");
             f = new StreamReader(isusFileName.ToString());
             while ((l = f.ReadLine()) != null)
                 Debug.Print(l);
+            f.Close();
         }
 
 ///////////////////////
