@@ -115,14 +115,7 @@ namespace GPSParser
         /// </summary>
         public static void parsePUBX00(byte[] inBytes, ref GPSPosition position)
         {
-            byte[] dummyField = new byte[16];
-            byte[] hours = new byte[16];
-            byte[] minutes = new byte[16];
-            byte[] latBytes = new byte[16];
-            byte[] lonBytes = new byte[16];
             byte[] returnField = new byte[16];
-            StringBuilder latSB = new StringBuilder(128);
-            StringBuilder lonSB = new StringBuilder(64);
 
             try 
             {
@@ -188,7 +181,7 @@ namespace GPSParser
                 double partial;
                 partial = Double.Parse(sLat.Substring((indx - 2), sLat.Length - indx)); 
                 returnVal = Double.Parse(sLat.Substring(0, (indx - 2)));
-                returnVal = returnVal + ((double)partial / 60);
+                returnVal = returnVal + (partial / 60);
 
                 if (sLat.Substring((sLat.Length - 1), 1) == "S")
                     returnVal = -1 * returnVal;
@@ -216,7 +209,7 @@ namespace GPSParser
                 double partial;
                 partial = Double.Parse(sLon.Substring((indx - 2), sLon.Length - indx)); 
                 returnVal = Double.Parse(sLon.Substring(0, (indx - 2)));
-                returnVal = returnVal + ((double)partial / 60);
+                returnVal = returnVal + (partial / 60);
 
                 if (sLon.Substring((sLon.Length - 1), 1) == "W")
                     returnVal = -1 * returnVal;
@@ -255,7 +248,7 @@ namespace GPSParser
                     headerFound = true;
                     if (inBytes[i] == token || (inBytes[i] == '\n') || (inBytes[i] == '\r'))
                         return outputIndx;
-                    returnField[outputIndx++] = (byte)inBytes[i];
+                    returnField[outputIndx++] = inBytes[i];
                     if (outputIndx >= returnField.Length)
                         return outputIndx;
                 }
@@ -325,8 +318,8 @@ namespace GPSParser
             bool isVal = false;
 
             // With no zero byte IndexOf gives -1, so the loop does not run and the result is -1.
-            if (Array.IndexOf(inBytes, (byte)0x00) <= 3)
-                arrayMax = Array.IndexOf(inBytes, (byte)0x00);
+            if (Array.IndexOf(inBytes, nullByte) <= 3)
+                arrayMax = Array.IndexOf(inBytes, nullByte);
             else
                 arrayMax = 4;
 
