@@ -603,7 +603,7 @@ namespace HWModules
       get
       {
         // With the pull-up, the line reads high when no card pulls it low, hence the inversion.
-        return !((Port)SD_DETECT).Read();
+        return !SD_DETECT.Read();
       }
     }
 
@@ -618,7 +618,7 @@ namespace HWModules
     public void ToggleDebugLED()
     {
       // Reads back the last written level and writes its inverse.
-      DebugLED.Write(!((Port)DebugLED).Read());
+      DebugLED.Write(!DebugLED.Read());
     }
 
     public void EnableI2CPort(int portnum)
