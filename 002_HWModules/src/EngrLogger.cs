@@ -74,8 +74,8 @@ namespace HWModules
         private static Object loggerLock = new Object();
         private static byte[] writeArray = new byte[4096];   // Use for file writes
         private static char token = '\t';
-        private static StringBuilder[] columnName = new StringBuilder[54];
-        private static StringBuilder[] columnType = new StringBuilder[54];
+        private static StringBuilder[] columnName = new StringBuilder[EngrLiterals.NumColumns];
+        private static StringBuilder[] columnType = new StringBuilder[EngrLiterals.NumColumns];
         private static readonly StringBuilder _currentState = new StringBuilder(32);
 
         // file management fields...
@@ -167,35 +167,35 @@ namespace HWModules
             printVolInfo();
 
             sbTemp.Clear().Append("PlatVel PID K = ");
-            sbTemp.Append(80.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.K.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID Ti = ");
-            sbTemp.Append(50000.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.Ti.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID Td = ");
-            sbTemp.Append(10.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.Td.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID Tf = ");
-            sbTemp.Append(10.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.Tf.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID Tt = ");
-            sbTemp.Append(100.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.Tt.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID B = ");
-            sbTemp.Append(1.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.B.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID uLow = ");
-            sbTemp.Append((-50.0).ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.uLow.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID uHigh = ");
-            sbTemp.Append(50.0.ToString());
+            sbTemp.Append(BuoyancyEngine.PlatVel.uHigh.ToString());
             writeToColumns(sbTemp);
 
             sbTemp.Clear().Append("PlatVel PID h = ");
@@ -311,7 +311,7 @@ namespace HWModules
                                 // error note.
                                 if ((int)values[valueNum] == columnNum)
                                 {
-                                    if (columnNum == 0) // time in two pieces
+                                    if (columnNum == (int)EngrLiterals.ColumnNums.DateTime) // time in two pieces
                                     {
                                         // Column 0 takes the DateTime passed in, not the current
                                         // time, and it fills two fields: date, then time. The
@@ -321,7 +321,7 @@ namespace HWModules
                                         sbWrite.Append(token);
                                         sbWrite.Append(timeNow.ToString(FmtTime));
                                     }
-                                    else if (columnNum == 1) // Current State
+                                    else if (columnNum == (int)EngrLiterals.ColumnNums.CurrentState) // Current State
                                     {
                                         sbWrite.Append(SV.CurrentState);
                                     }
