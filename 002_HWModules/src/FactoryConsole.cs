@@ -357,12 +357,12 @@ namespace HWModules{
             cmdtok = sbInput.ToString().Trim().Split(GC_DELIMITERS, GC_MAXTOKENS);
             cmd = decodeCommand(cmdtok[0]);
 
-            foreach(string letter in cmdtok){
+            foreach(string token in cmdtok){
                 if(tokctr == 0){
                     //skip first tok that we already know
                 }
                 else{
-                    Debug.Print("GOT TOK: " + letter);
+                    Debug.Print("GOT TOK: " + token);
                     tokctr++;
                 }
             }
@@ -986,11 +986,11 @@ namespace HWModules{
                 return;
             }
 
-            ZmodemSender rzSender = new ZmodemSender(sPort, srcdir.ToString());
+            ZmodemSender szSender = new ZmodemSender(sPort, srcdir.ToString());
 
             int result = 0;
             do{
-                result = rzSender.doTasks();
+                result = szSender.doTasks();
             }while(result == 0);
 
             writeLine("Zmodem Finished... Result code: " + result + "\r\n");
@@ -1064,7 +1064,7 @@ namespace HWModules{
             }
 
             //Turn on power to motor
-            _mb.EnableChannelPower(2);
+            _mb.EnableChannelPower(MotherBoard.ChannelNames.PumpMotorControllerElexChannel);
             Thread.Sleep(250);
             LheBoard lhe = LheBoard.Instance;
             lhe.EnablePumpPower(true);
