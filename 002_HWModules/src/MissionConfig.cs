@@ -15,7 +15,7 @@ namespace HWModules
         /// TimeSpan ticks are 100 ns, so 10,000 ticks make one millisecond. The 1 s period gives
         /// 10,000,000 / 10,000 = 1000 ms.
         /// </summary>
-        public static readonly int smCyclePeriodMilliseconds = (int)(smCyclePeriod.Ticks/10000L);
+        public static readonly int smCyclePeriodMilliseconds = (int)(smCyclePeriod.Ticks/TimeSpan.TicksPerMillisecond);
 
         /// <summary>
         /// Bellows positions and fill limits are percentages from 0 to 100. Nothing here checks
@@ -507,7 +507,7 @@ namespace HWModules
 
         public static bool LoadConfig(string fname)
         {
-            SDStorage fs1 = SDStorage.Instance;
+            SDStorage storage = SDStorage.Instance;
 
             // With no file present, the current in-memory values are written out as the new file,
             // and the method reports success.
@@ -525,13 +525,13 @@ namespace HWModules
                 {
                     // This counts every XML node read, including declarations, elements that are
                     // not items, and whitespace, not just applied settings.
-                    var l = 0;
+                    var nodeCount = 0;
                     while (!reader.EOF && fs.CanRead)
                     {
                         try
                         {
                             reader.Read();
-                            l++;
+                            nodeCount++;
                             if (reader.Name != "item")
                                 continue;
 
@@ -680,7 +680,7 @@ namespace HWModules
                             CreateDefaultConfigFile(fname);
                         }
                     }
-                    EngrLogger.Comment("Configuration load complete for file " + fname + ", " + l + " attributes loaded.");
+                    EngrLogger.Comment("Configuration load complete for file " + fname + ", " + nodeCount + " attributes loaded.");
                 }
 
             }
@@ -717,10 +717,10 @@ namespace HWModules
                     // There are 10,000,000 ticks per second, so the default 10 s period is written
                     // as 10. This is the same whole-second unit that SetSystemDataSamplePeriod
                     // takes back on load.
-                    AddItemToXml(writer, "sysdatasampperiod", (int)(SystemDataSamplePeriod.Ticks / 10000000L));
+                    AddItemToXml(writer, "sysdatasampperiod", (int)(SystemDataSamplePeriod.Ticks / TimeSpan.TicksPerSecond));
                     // This uses the same seconds conversion, so the default delay of 30 s is
                     // written as 30.
-                    AddItemToXml(writer, "premissdelayperiod", (int)(PreMissionDelayPeriod.Ticks / 10000000L));
+                    AddItemToXml(writer, "premissdelayperiod", (int)(PreMissionDelayPeriod.Ticks / TimeSpan.TicksPerSecond));
                     AddItemToXml(writer, "stringpotinverseslope", StringPotInverseSlope);
                     AddItemToXml(writer, "stringpotint", StringPotIntercept);
                     AddItemToXml(writer, "bellowslower", IBFillLowerLimit);

@@ -31,7 +31,7 @@ namespace HWModules
         /// <summary>
         /// Ticks are 100 ns, so dividing by 10000 gives milliseconds: 3000.
         /// </summary>
-        static public readonly int smSleepPeriodMilliseconds = (int)(missionConfig.smSleepPeriod.Ticks / 10000);
+        static public readonly int smSleepPeriodMilliseconds = (int)(missionConfig.smSleepPeriod.Ticks / TimeSpan.TicksPerMillisecond);
         static public bool CPMode = true;
         static public int verbosityLevel = 4;
 
