@@ -44,20 +44,19 @@ namespace HWModules
 
             // Entry count is (depth-20)/5 + 11. For a depth of 100 that gives 16 + 11 = 27
             // entries: 100 down to 25 in steps of 5, then 20 down to 0 in steps of 2.
-            int i = ((int)parkDepth - 20) / 5 + 11; //Ascend till at 20m 5m steps, then 2m steps until at 0
-            ascendTable = new PressureTable[i];
-            float p = parkDepth;
+            ascendTable = new PressureTable[((int)parkDepth - 20) / 5 + 11]; //Ascend till at 20m 5m steps, then 2m steps until at 0
+            float pressure = parkDepth;
             for (int j = 0; j < ascendTable.Length; j++)
             {
-                if (p > 20)
+                if (pressure > 20)
                 {
-                    ascendTable[j].pressure = p;
-                    p -= 5f;
+                    ascendTable[j].pressure = pressure;
+                    pressure -= 5f;
                 }
                 else
                 {
-                    ascendTable[j].pressure = p;
-                    p -= 2f;
+                    ascendTable[j].pressure = pressure;
+                    pressure -= 2f;
                 }
                 ascendTable[j].PV = 0.1f;
                 ascendTable[j].sampleList = 7;  //Sample pressure, T, S (do not log)
