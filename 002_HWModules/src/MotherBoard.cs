@@ -228,7 +228,7 @@ namespace HWModules
     public void EnableChannelPowerAll()
     {
       // Covers 1 to 19. Channel 13 falls through the switch without effect.
-      for (int i = 1; i < 20; i++)
+      for (int i = 1; i < (int)ChannelNames.lastChannel; i++)
         EnableChannelPower(i);
     }
 
