@@ -93,18 +93,18 @@ namespace HWModules
             const ushort LHE_PIO_1_ADDRESS = 0x21;
             const ushort LHE_SMBUS_ADDRESS = 0x0B;
 
-            var LHE_PIO_WAIT = 20; // ms
-            const int LHE_PIO_I2C_RETRIES = 6;
+            var LHE_I2C_CLOCK_KHZ = 20; // kHz
+            const int LHE_I2C_SLOT = 6;
 
-            pio1 = new LhePio(new Microsoft.SPOT.Hardware.I2CDevice.Configuration(LHE_PIO_1_ADDRESS, LHE_PIO_WAIT),
-                              LHE_PIO_I2C_RETRIES);
-            pio2 = new LhePio(new Microsoft.SPOT.Hardware.I2CDevice.Configuration(LHE_PIO_2_ADDRESS, LHE_PIO_WAIT),
-                              LHE_PIO_I2C_RETRIES);
+            pio1 = new LhePio(new Microsoft.SPOT.Hardware.I2CDevice.Configuration(LHE_PIO_1_ADDRESS, LHE_I2C_CLOCK_KHZ),
+                              LHE_I2C_SLOT);
+            pio2 = new LhePio(new Microsoft.SPOT.Hardware.I2CDevice.Configuration(LHE_PIO_2_ADDRESS, LHE_I2C_CLOCK_KHZ),
+                              LHE_I2C_SLOT);
             var configuration = new Microsoft.SPOT.Hardware.I2CDevice.Configuration(LHE_SMBUS_ADDRESS,
-                                                                                     LHE_PIO_WAIT);
+                                                                                     LHE_I2C_CLOCK_KHZ);
             // The SMBus address is shared by every pack; which pack answers depends on the channel
             // selected through pio1.
-            smbus = new SMBusController(configuration, 6);
+            smbus = new SMBusController(configuration, LHE_I2C_SLOT);
             BatteryBank = new SWModules.BatteryState[6];
             Thread.Sleep(200);
             // InitPIO ends with ResetSleepFunctions, which pulses O7 on pio1, so the board leaves

@@ -29,7 +29,7 @@ namespace HWModules
         private byte[] _writeBytes;
 
         /// <summary>
-        /// slotNum is passed straight to the base class; LheBoard passes its retry count here.
+        /// slotNum is passed straight to the base class; LheBoard passes its slot here.
         /// </summary>
         public LhePio(I2CDevice.Configuration config, int slotNum)
             : base(config, slotNum)
