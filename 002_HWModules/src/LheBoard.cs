@@ -124,7 +124,7 @@ namespace HWModules
             // Zero, so every Thread.Sleep in this loop only yields; raise it to space out bus
             // traffic for slow packs.
             var m_delayTime = 0;
-            var em_lte = EnergyMonitorHotel.Instance;
+            var hotelMonitor = EnergyMonitorHotel.Instance;
             // run on each battery pack
             for (int i = 0; i < 6; i++)
             {
@@ -138,7 +138,7 @@ namespace HWModules
                 if (currentPack == -1)
                 {
                     EngrLogger.Comment("[ERROR] LHEBoard::UpdateBatteryPack Couldn't Poll PIO 0x20 for Charge Sequence");
-                    var em_10 = em_lte.getVoltsAndMilliAmps();
+                    hotelMonitor.getVoltsAndMilliAmps();
                     return false;
                 }
                 // A charging pack is skipped and its I2C channel is never selected; its other
@@ -155,7 +155,7 @@ namespace HWModules
                 if (!this.SelectBatteryI2C(i + 1))
                 {
                     EngrLogger.Comment("[ERROR] LHEBoard::UpdateBatteryPack Couldn't Enable PIO 0x21 for Battery Update");
-                    var em_10 = em_lte.getVoltsAndMilliAmps();
+                    hotelMonitor.getVoltsAndMilliAmps();
                     return false;
                 }
 
@@ -206,7 +206,7 @@ namespace HWModules
                 if (!this.DisableBatteryI2C())
                 {
                     EngrLogger.Comment("[ERROR] LHEBoard::UpdateBatteryPack Couldn't Poll PIO 0x21 for Switch Disable");
-                    var em_10 = em_lte.getVoltsAndMilliAmps();
+                    hotelMonitor.getVoltsAndMilliAmps();
                     return false;
                 }
             }
@@ -269,14 +269,9 @@ namespace HWModules
         /// </summary>
         private void InitPIO()
         {
-            this._currentPio1Output = LhePio.RegOutput.O0
-                                       | LhePio.RegOutput.O1
-                                       | LhePio.RegOutput.O2
-                                       | LhePio.RegOutput.O3
-                                       | LhePio.RegOutput.O4
-                                       | LhePio.RegOutput.O5;
+            this._currentPio1Output = DefaultPio1Output;
 
-            this._currentPio2Output = 0;
+            this._currentPio2Output = DefaultPio2Output;
 
             ResetSleepFunctions();
         }
