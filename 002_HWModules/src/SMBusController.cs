@@ -297,7 +297,7 @@ namespace HWModules
             int returnStatus; 
             // Returns 0 on failure, otherwise the result of Execute; the public wrappers ignore
             // it.
-            while((returnStatus = (int)Execute(_wTransaction, 500)) == 0)            {
+            while((returnStatus = Execute(_wTransaction, 500)) == 0)            {
                 if(--retry <= 0)
                     return returnStatus;
             }
