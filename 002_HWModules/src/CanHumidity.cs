@@ -38,7 +38,7 @@ namespace HWModules
 
         public void getCanHumidity(ref PTHData pthData)
         {
-            double rawPressureOrTemp = double.NaN;
+            double rawHumidityOrTemp = double.NaN;
             getHumidityXAction[0] = CreateWriteTransaction(readRH);
             getHumidityXAction[1] = CreateReadTransaction(RHBytes);
 
@@ -50,10 +50,10 @@ namespace HWModules
             }
             else
             {
-                rawPressureOrTemp = ConvertMSBLSBToDouble(RHBytes[0], RHBytes[1]);
+                rawHumidityOrTemp = ConvertMSBLSBToDouble(RHBytes[0], RHBytes[1]);
                 // Scales a 16-bit raw reading; for example, a raw value of 32768 gives 125*0.5-6 =
                 // 56.5.
-                pthData.canHumidity = (125.0 * (rawPressureOrTemp / (1 << 16))) - 6;
+                pthData.canHumidity = (125.0 * (rawHumidityOrTemp / (1 << 16))) - 6;
                 getHumidityXAction[0] = CreateWriteTransaction(CommandReadSHT21Temperature);
                 getHumidityXAction[1] = CreateReadTransaction(SHT21TemperatureValueBytes);
 
@@ -65,9 +65,9 @@ namespace HWModules
                 }
                 else
                 {
-                    rawPressureOrTemp = ConvertMSBLSBToDouble(SHT21TemperatureValueBytes[0], SHT21TemperatureValueBytes[1]);
+                    rawHumidityOrTemp = ConvertMSBLSBToDouble(SHT21TemperatureValueBytes[0], SHT21TemperatureValueBytes[1]);
                     // For example, a raw value of 32768 gives 87.86-46.85, about 41.01.
-                    pthData.canH_Temperature = 175.72 * (rawPressureOrTemp / (1 << 16)) - 46.85;
+                    pthData.canH_Temperature = 175.72 * (rawHumidityOrTemp / (1 << 16)) - 46.85;
                 }
             }
         }
@@ -75,8 +75,7 @@ namespace HWModules
         private static double ConvertMSBLSBToDouble(byte MSB, byte LSB)
         {
             // Equals MSB*256+LSB; the low status bits of LSB are not masked.
-            double temp = (MSB + LSB / 256.0) * 256.0;
-            return (temp);
+            return (MSB + LSB / 256.0) * 256.0;
         }
 
         public static void tick()
