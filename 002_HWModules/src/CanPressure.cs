@@ -51,8 +51,8 @@ namespace HWModules
             pthData.canPressure = double.NaN;
             pthData.canP_Temperature = double.NaN;
 
-            int pressureXL = Int32.MinValue;
-            int temperatureH = Int32.MinValue;
+            int rawPressure = Int32.MinValue;
+            int rawTemperature = Int32.MinValue;
 
             setOneshotXAction[0] = CreateWriteTransaction(oneshotBytes);
             // A return of 0 from Execute is treated as a failed transaction.
@@ -100,7 +100,7 @@ namespace HWModules
                 return;
             }
             else
-                pressureXL = I2CReturnByte1[0];
+                rawPressure = I2CReturnByte1[0];
 
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
@@ -114,7 +114,7 @@ namespace HWModules
                 return;
             }
             else
-                pressureXL += I2CReturnByte1[0] << 8;
+                rawPressure += I2CReturnByte1[0] << 8;
 
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
@@ -128,10 +128,10 @@ namespace HWModules
                 return;
             }
             else
-                pressureXL += I2CReturnByte1[0] << 16;
+                rawPressure += I2CReturnByte1[0] << 16;
 
             // 24-bit counts divided by 4096; for example, 4096000 counts gives 1000.0.
-            pthData.canPressure = (double)pressureXL / 4096;
+            pthData.canPressure = (double)rawPressure / 4096;
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
             xActions2Bytes[0] = CreateWriteTransaction(TemperatureLRegister);
@@ -144,7 +144,7 @@ namespace HWModules
                 return;
             }
             else
-                temperatureH = I2CReturnByte1[0];
+                rawTemperature = I2CReturnByte1[0];
     
             Array.Clear(xActions2Bytes, 0, xActions2Bytes.Length);
 
@@ -158,9 +158,9 @@ namespace HWModules
                 return;
             }
             else
-                temperatureH = (short)(temperatureH + I2CReturnByte1[0] * 256);
+                rawTemperature = (short)(rawTemperature + I2CReturnByte1[0] * 256);
 
-            pthData.canP_Temperature = 42.5 + (double)temperatureH / 480;
+            pthData.canP_Temperature = 42.5 + (double)rawTemperature / 480;
         }
             
         public void initCanPressureSensor()
