@@ -150,16 +150,14 @@ namespace HWModules
             // field.
             _actions = new I2CTransaction[] { Write, Read};
 
-            int err = Execute(_actions, 500);
-            return err;
+            return Execute(_actions, 500);
         }
         private int Write(byte[] writeBuffer)
         {
             I2CWriteTransaction Write = CreateWriteTransaction(writeBuffer);
             _actions = new I2CTransaction[] {Write};
 
-            int err = Execute(_actions, 500);
-            return err;
+            return Execute(_actions, 500);
         }
 
         private void WriteControlRegisterHumidity() {
@@ -172,21 +170,15 @@ namespace HWModules
             Write(buffer);
         }
         private void WriteConfigRegister() {
-            byte[] writeConfig;
-            byte[] _writeConfig = new byte[2];
-            _writeConfig[0] = 0xF5;
-            writeConfig = _writeConfig;
+            byte[] writeConfig = new byte[2];
+            writeConfig[0] = (byte)eRegisters.BME280_REGISTER_CONFIG;
             Write(writeConfig);
         }
         /*register to array of bytes*/
         private UInt16 ReadUInt16_LittleEndian(Byte register)
         {            
-            UInt16 val = 0;
-            byte[] readRegister, regArray;
-            byte[] _readRegister = new byte[1];
-            byte[] _regArray = new byte[2];
-            readRegister = _readRegister;
-            regArray = _regArray;
+            byte[] readRegister = new byte[1];
+            byte[] regArray = new byte[2];
             
             readRegister[0] = register;
             WriteRead(readRegister, regArray);
@@ -196,24 +188,18 @@ namespace HWModules
             int lsb = regArray[0];
 
             // Little-endian: register bytes 0x34,0x12 give 0x1234.
-            val = (UInt16)(msb + lsb);
-            return val;
+            return (UInt16)(msb + lsb);
         }
         /*register to byte*/
         private byte ReadByte(Byte register)
         {
-            byte val = 0;
-            byte[] readRegister, regArray;
-            byte[] _readRegister = new byte[1];
-            byte[] _regArray = new byte[1];
-            readRegister = _readRegister;
-            regArray = _regArray;
+            byte[] readRegister = new byte[1];
+            byte[] regArray = new byte[1];
 
             readRegister[0] = register;
             WriteRead(readRegister, regArray);
 
-            val = regArray[0];
-            return val;
+            return regArray[0];
         }
 
         private BME280_CalibrationData ReadCoefficeints()
@@ -236,9 +222,9 @@ namespace HWModules
             CalibrationData.dig_P9 = (short)ReadUInt16_LittleEndian((byte)eRegisters.BME280_REGISTER_DIG_P9);
 
             //Get Humidity Calibration
-            CalibrationData.dig_H1 = (byte)ReadByte((byte)eRegisters.BME280_REGISTER_DIG_H1);
+            CalibrationData.dig_H1 = ReadByte((byte)eRegisters.BME280_REGISTER_DIG_H1);
             CalibrationData.dig_H2 = (short)ReadUInt16_LittleEndian((byte)eRegisters.BME280_REGISTER_DIG_H2);
-            CalibrationData.dig_H3 = (byte)ReadByte((byte)eRegisters.BME280_REGISTER_DIG_H3);
+            CalibrationData.dig_H3 = ReadByte((byte)eRegisters.BME280_REGISTER_DIG_H3);
             // dig_H4 is 12 bits: the whole register at 0xE4 supplies bits 11..4, and the low
             // nibble of 0xE5 supplies bits 3..0.
             CalibrationData.dig_H4 = (short)((ReadByte((byte)eRegisters.BME280_REGISTER_DIG_H4) << 4) | (ReadByte((byte)(eRegisters.BME280_REGISTER_DIG_H4 + 1)) & 0xF));
