@@ -58,11 +58,11 @@ namespace HWModules
         public struct EM_VandI
         {
             public double volts;
-            public double amps; 
+            public double milliAmps; 
 
             public override string ToString()
             {
-                return "Volts: " + volts.ToString() + " Milliamps: " + amps.ToString();
+                return "Volts: " + volts.ToString() + " Milliamps: " + milliAmps.ToString();
             }
         }
 
@@ -303,7 +303,7 @@ namespace HWModules
         {
             // NaN is returned when the transfer fails, so callers can tell a failed read from a
             // zero reading.
-            double amps = double.NaN;
+            double milliAmps = double.NaN;
 
             // Set up to perform an I2C read of the DELTA SENSE register.
             _wt = CreateWriteTransaction(LTC2946_DELTA_SENSE_MSB);
@@ -321,11 +321,11 @@ namespace HWModules
             {
 
                 //Shift Amps_MSB byte 4-bits left and concatenate the upper 4 bits of the amps_LSB
-                amps = milliAmpsPerLSB * ((registerBytes2[0] << 4) | (registerBytes2[1] >> 4));
+                milliAmps = milliAmpsPerLSB * ((registerBytes2[0] << 4) | (registerBytes2[1] >> 4));
                 
             } // if(_xActionReturn == 0)
 
-            return amps;
+            return milliAmps;
         }
 
         /// <summary>
@@ -536,7 +536,7 @@ namespace HWModules
         /// <returns>EM_VandI</returns>
         public EM_VandI getVandI()
         {
-            emVI.amps = double.NaN;
+            emVI.milliAmps = double.NaN;
             emVI.volts = double.NaN;
 
             // Set up to read Volts
@@ -588,7 +588,7 @@ namespace HWModules
             {
 
                 //Shift Amps_MSB byte 4-bits left and concatenate the upper 4 bits of the amps_LSB
-                emVI.amps = milliAmpsPerLSB * ((registerBytes2[0] << 4) | (registerBytes2[1] >> 4));
+                emVI.milliAmps = milliAmpsPerLSB * ((registerBytes2[0] << 4) | (registerBytes2[1] >> 4));
                 
             } // if(_xActionReturn == 0)
 
@@ -609,7 +609,7 @@ namespace HWModules
             //Call get VandI for volts and amps
             vi = getVandI();
             vice.volts = vi.volts;
-            vice.milliAmps = vi.amps;
+            vice.milliAmps = vi.milliAmps;
 
             // Set up to perform an I2C read of Charge MSB registers.
             _wt = CreateWriteTransaction(LTC2946_CHARGE_MSB3);
