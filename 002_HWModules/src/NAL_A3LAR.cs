@@ -180,7 +180,7 @@ namespace HWModules
 
             IOPort = new NativeUART(id, QRecordType.IModemChannel,
               new ProcessMessage(processMessage), portName, baudRate, parity, dataBits, stopBits,
-              readTimeout, writeTimeout, useSTX, STX, 10);
+              readTimeout, writeTimeout, useSTX, STX, LF);
         }
         public NAL_A3LAR()
         { }
@@ -254,10 +254,10 @@ namespace HWModules
             } 
 
             EngrLogger.writeToColumns(new object[] {
-                    (SWModules.EngrLiterals.ColumnNums)EngrLiterals.ColumnNums.time, qRecord.timeStamp,
-                    (SWModules.EngrLiterals.ColumnNums)EngrLiterals.ColumnNums.state, qRecord.state,
-                    (SWModules.EngrLiterals.ColumnNums)EngrLiterals.ColumnNums.hdr, IModemHeader,
-                    (SWModules.EngrLiterals.ColumnNums)EngrLiterals.ColumnNums.shortCol, qRecord.byteArray });
+                    EngrLiterals.ColumnNums.time, qRecord.timeStamp,
+                    EngrLiterals.ColumnNums.state, qRecord.state,
+                    EngrLiterals.ColumnNums.hdr, IModemHeader,
+                    EngrLiterals.ColumnNums.shortCol, qRecord.byteArray });
 
             if ((waitingForResponse) && (!gotResponse))
             {
