@@ -12,8 +12,6 @@ namespace HWModules
         private IridiumModem1()
             : base("IridiumModem1", "COM3", 19200, Parity.None, 8, StopBits.One, 5000, 20, false, 0)
         {
-
-           MotherBoard motherboard = MotherBoard.Instance;
         }
 
         public static IridiumModem1 Instance
