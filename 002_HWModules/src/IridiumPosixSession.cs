@@ -8,7 +8,7 @@ namespace HWModules
         private bool _isConnected = false;
         private bool _hasHandler = false;
 
-        public IridiumPosixSession(IridiumModem1 imodem): base((SerialPort) imodem.IOPort)
+        public IridiumPosixSession(IridiumModem1 imodem): base(imodem.IOPort)
         {
             _iModem = imodem;
 
