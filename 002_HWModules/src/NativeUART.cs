@@ -34,12 +34,12 @@ namespace HWModules
         /// Raw bytes from one ReadPort call; reads are capped at this length, so any surplus stays
         /// in the port for the next event.
         /// </summary>
-        private byte[] bytesRead = new byte[2048];
+        private byte[] bytesRead = new byte[bufferLength];
         /// <summary>
         /// Accumulates the message being framed; messageIndex is the next write position and
         /// returns to 0 after each enqueue or overrun.
         /// </summary>
-        private byte[] messageBytes = new byte[2048];
+        private byte[] messageBytes = new byte[bufferLength];
         private int messageIndex = 0;
 
         private MessageQueue messageQ;
