@@ -186,7 +186,7 @@ namespace HWModules
         private void EnqueueMessage()
         {
             msgQEntry.Update();
-            msgQEntry.errorCode = 0;
+            msgQEntry.errorCode = RecordError.NoProblems;
             Array.Clear(msgQEntry.byteArray, 0, msgQEntry.byteArray.Length);
             // The length counts the byte at messageIndex as well. Example: "OK\r" without STX ends
             // with messageIndex 2 at the CR, giving length 3 with the CR included.
