@@ -66,9 +66,9 @@ namespace HWModules
 
 
         /// <summary>
-        /// The constants are the controller parameters. The p terms are built from them: 100 = Tf²,
-        /// 20h = 2·h·Tf, 80 = K, 50000 = Ti, 800 = K·Td, 100 = Tt. If a constant changes, the
-        /// matching literals here and in calcPIDConstants must change with it.
+        /// The constants are the controller parameters. The p terms are built from them; the
+        /// literals 100 = Tf² and 800 = K·Td stand for products of them. If a constant changes,
+        /// those literals here and in calcPIDConstants must change with it.
         /// </summary>
         public struct PlatVel {
             public const double K = 80.0;
@@ -87,12 +87,12 @@ namespace HWModules
             /// p2 ≈ 0.0164, p3 = 0.0016, p4 = 800, p5 = 0.01.
             /// </summary>
             public static double h = (double)MissionConfig.SBE41CommandModeSamplePeriod / 1000;
-            public static double den = 100.0 + 2 * h * 10.0 + 2 * h * h;
+            public static double den = 100.0 + 2 * h * Tf + 2 * h * h;
             public static double p1 = 100.0 / den;
             public static double p2 = 2 * h * h / den;
-            public static double p3 = 80.0 * h / 50000.0;
+            public static double p3 = K * h / Ti;
             public static double p4 = 800.0 / h;
-            public static double p5 = h / 100.0;
+            public static double p5 = h / Tt;
 
             /// <summary>
             /// Controller state carried between runPvPID calls; cleared by resetPVPID.
@@ -454,12 +454,12 @@ namespace HWModules
         /// </summary>
         public void calcPIDConstants(int samplePeriod) {
             PlatVel.h = (double)samplePeriod / 1000.0;
-            PlatVel.den = 100.0 + 2 * PlatVel.h * 10.0 + 2 * PlatVel.h * PlatVel.h; // don't want to recalc every cycle
+            PlatVel.den = 100.0 + 2 * PlatVel.h * PlatVel.Tf + 2 * PlatVel.h * PlatVel.h; // don't want to recalc every cycle
             PlatVel.p1 = 100.0 / PlatVel.den;
             PlatVel.p2 = 2 * PlatVel.h * PlatVel.h / PlatVel.den;
-            PlatVel.p3 = 80.0 * PlatVel.h / 50000.0;
+            PlatVel.p3 = PlatVel.K * PlatVel.h / PlatVel.Ti;
             PlatVel.p4 = 800.0 / PlatVel.h;
-            PlatVel.p5 = PlatVel.h / 100.0;
+            PlatVel.p5 = PlatVel.h / PlatVel.Tt;
             resetPVPID();
             sbTemp.Clear();
             sbTemp.Append("Calculated new PID Constant, h = ");
@@ -476,13 +476,13 @@ namespace HWModules
             // second-order filter that feeds the D term.
             PlatVel.y1 += PlatVel.y2;
             // PD
-            PlatVel.v = 80.0 * ((PlatVel.B * velocitySetPoint) - PlatVel.y1) - PlatVel.p4 * PlatVel.y2 + PlatVel.I;
+            PlatVel.v = PlatVel.K * ((PlatVel.B * velocitySetPoint) - PlatVel.y1) - PlatVel.p4 * PlatVel.y2 + PlatVel.I;
             // limit
-            if (PlatVel.v < -50) {
-                PlatVel.u = -50;
+            if (PlatVel.v < PlatVel.uLow) {
+                PlatVel.u = PlatVel.uLow;
             }
-            else if (PlatVel.v > 50) {
-                PlatVel.u = 50;
+            else if (PlatVel.v > PlatVel.uHigh) {
+                PlatVel.u = PlatVel.uHigh;
             }
             else {
                 PlatVel.u = PlatVel.v;
