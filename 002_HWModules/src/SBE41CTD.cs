@@ -951,7 +951,6 @@ namespace HWModules
 
         public void processMessage(QRecord qRecord)
         {
-            int indexNull = 0;
             double pressure = double.NaN; //initial value
 
 
@@ -979,8 +978,6 @@ namespace HWModules
                 }
                 else
                 {
-                    indexNull = Array.IndexOf(qRecord.byteArray, (byte)0x00);
-
                     pressure = parse(qRecord.byteArray);
                     // SV.Pressure is updated even when the parse gives NaN, while
                     // PressureTimeStamp below only moves on valid readings.
