@@ -404,7 +404,7 @@ namespace HWModules
                 // is also honoured here.
                 if (stopSBE41Timer)
                 {
-                    SBE41Timer.Change(-1, -1);
+                    SBE41Timer.Change(Timeout.Infinite, Timeout.Infinite);
                     SBE41TimerStopped = true;
                 }
                 else
@@ -440,7 +440,7 @@ namespace HWModules
                         }
                         if (stopSBE41Timer)
                         {
-                            SBE41Timer.Change(-1, -1);
+                            SBE41Timer.Change(Timeout.Infinite, Timeout.Infinite);
                             SBE41TimerStopped = true;
                         }
                         else
