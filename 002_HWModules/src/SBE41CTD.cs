@@ -460,7 +460,7 @@ namespace HWModules
         public double parse(byte[] inBytes)
         {
             double parsedResult = double.NaN;
-            double p = double.NaN;
+            double salinity = double.NaN;
             double t = double.NaN;
             int indexCR = -1;
             int indexLF = -1;
@@ -555,7 +555,7 @@ namespace HWModules
                         EngrLogger.writeToColumns(sbTemp2);
                     }
 
-                    p = double.Parse(sbTemp.ToString());
+                    salinity = double.Parse(sbTemp.ToString());
                 }
                 catch
                 {
