@@ -368,8 +368,8 @@ namespace HWModules
                 EngrLogger.writeToColumns(new object[]{"ERROR: Timeout error gpsUBlox sendI2CCmd method first Execute command"});
 
             //Get number of bytes in response message
-            int iulsc = 0;
-            int nob = 0;
+            int bytesRead = 0;
+            int numBytes = 0;
             numBytesXAction[0] = CreateWriteTransaction(numBytesAddr);
             numBytesXAction[1] = CreateReadTransaction(numBytesValue);
 
@@ -383,8 +383,8 @@ namespace HWModules
 
                 // Big-endian count. For example 0x01 0x2C gives 256 + 44 = 300. A value of 65535
                 // is treated as not ready.
-                nob = 256 * numBytesValue[0] + numBytesValue[1];
-                if (nob > 0 && nob < 65535)
+                numBytes = 256 * numBytesValue[0] + numBytesValue[1];
+                if (numBytes > 0 && numBytes < 65535)
                 {
                     break;
                 }
@@ -393,42 +393,42 @@ namespace HWModules
             }
 
             //Get response message
-            if (nob > 0 && nob < 65535)
+            if (numBytes > 0 && numBytes < 65535)
             {
                 readFFXAction[0] = CreateWriteTransaction(ffAddr);
                 readFFXAction[1] = CreateReadTransaction(ffValue);
 
-                iulsc = 0;
+                bytesRead = 0;
 
-                for (int i = 0; i < nob; i++)
+                for (int i = 0; i < numBytes; i++)
                 {
                     if (Execute(readFFXAction, 1000) == 0)
                         EngrLogger.writeToColumns(new object[]{"ERROR: Timeout error gpsUBlox sendI2CCmd method third Execute command"});
                     // Bytes are dropped until the first 0x55, and the capture stops after the
                     // first line feed or when the buffer is full.
-                    if (iulsc == 0)
+                    if (bytesRead == 0)
                     {
                         if (ffValue[0] == 0x55)
                         {
-                            evk7Bytes[iulsc] = ffValue[0];
-                            iulsc++;
+                            evk7Bytes[bytesRead] = ffValue[0];
+                            bytesRead++;
                         }
                     }
                     else
                     {
                         if (ffValue[0] == 0x0A)
                         {
-                            evk7Bytes[iulsc] = ffValue[0];
-                            iulsc++;
+                            evk7Bytes[bytesRead] = ffValue[0];
+                            bytesRead++;
                             break;
                         }
                         else
                         {
-                            evk7Bytes[iulsc] = ffValue[0];
-                            iulsc++;
+                            evk7Bytes[bytesRead] = ffValue[0];
+                            bytesRead++;
                         }
                     }
-                    if (iulsc >= evk7Bytes.Length)
+                    if (bytesRead >= evk7Bytes.Length)
                         break;
                 }
             }
