@@ -199,7 +199,7 @@ namespace HWModules
         /// </summary>
         byte[] _parseBuff = new byte[128];
 
-        private int PHandN3ModeNum = 0;
+        private int PHandN3Sequence = 0;
         /// <summary>
         /// A value of -1 means idle. Each sequence resets itself to 0 on its next call and returns
         /// to -1 when it finishes or fails.
@@ -1383,37 +1383,37 @@ namespace HWModules
 
         /// <summary>
         /// Returns 0 while running, 1 when done and -1 on an unexpected state or an exception.
-        /// PHandN3ModeNum carries the step between calls and is reset to 0 when the run completes.
+        /// PHandN3Sequence carries the step between calls and is reset to 0 when the run completes.
         /// </summary>
         public int SequencePHandN3Samples()
         {
 
             try
             {
-                switch (PHandN3ModeNum)
+                switch (PHandN3Sequence)
                 {
                     case 0:
                         EngrLogger.writeToColumns("Starting ISUS sample");
-                        PHandN3ModeNum = 1;
+                        PHandN3Sequence = 1;
                         goto case 1;
                     case 1:
                         if (SequenceSample(SampleMode.ISUS) == 1)
                         {
-                            PHandN3ModeNum = 2;
+                            PHandN3Sequence = 2;
                         }
                         return 0;
                     case 2:
                         EngrLogger.writeToColumns("Starting pH sample");
-                        PHandN3ModeNum = 3;
+                        PHandN3Sequence = 3;
                         goto case 3;
                     case 3:
                         if (SequenceSample(SampleMode.DuraFET) == 1)
                         {
-                            PHandN3ModeNum = 4;
+                            PHandN3Sequence = 4;
                         }
                         return 0;
                     case 4:
-                        PHandN3ModeNum= 0;
+                        PHandN3Sequence= 0;
                         EngrLogger.Comment(msgHeader+"Done Sampling.");
                          return 1;
                     default:
