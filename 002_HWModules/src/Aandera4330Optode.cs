@@ -97,7 +97,7 @@ namespace HWModules
             // is listening when the command arrives.
             Thread.Sleep(500);
             Array.Clear(txBytes, 0, txBytes.Length);
-            Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd.ToString()), txBytes, doSampleCmd.Length);
+            Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd), txBytes, doSampleCmd.Length);
             IOPort.Write(txBytes, 0, doSampleCmd.Length);
         }
 
