@@ -155,16 +155,16 @@ namespace HWModules
         //handle incomming data from the SerialPort
         void port_DataReceived(object sender, Microsoft.SPOT.EventArgs e)
         {
-            byte[] txBytes = new byte[1024];
+            byte[] rxBytes = new byte[1024];
             I2CSerialPort SP = (I2CSerialPort)sender;
             int count = SP.BytesToRead;
             // Caps the read at the 1024-byte local buffer; any excess stays in the port for the
             // next event.
-            if (count > txBytes.Length) count = txBytes.Length;
-            if (count > 0) SP.Read(txBytes, 0, count);
+            if (count > rxBytes.Length) count = rxBytes.Length;
+            if (count > 0) SP.Read(rxBytes, 0, count);
             // Only the bytes read in this event are decoded, into a local string, so sbTemp is
             // left to processMessage.
-            string line = new string(SafeEncoding.GetChars(txBytes, 0, count));
+            string line = new string(SafeEncoding.GetChars(rxBytes, 0, count));
             EngrLogger.writeToColumns("Got OCR504 Line: " + line);
             Debug.Print("Got OCR504 Line: " + line);
         }
