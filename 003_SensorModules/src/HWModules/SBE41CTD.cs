@@ -1514,7 +1514,7 @@ namespace HWModules
             VFilterDelayLine[0] = sbe41LPF.LPFPressure ;
             for (filterIndex = 0; filterIndex < numVCoef[filterType]; filterIndex++) // LPF velocity
             {
-                accum = accum + VFilterCoef[filterType][filterIndex] * (double)((double)VFilterDelayLine[filterIndex]);
+                accum = accum + VFilterCoef[filterType][filterIndex] * VFilterDelayLine[filterIndex];
             }
             // The velocity taps are antisymmetric around a zero center, so accum works as a
             // smoothed derivative per sample. Dividing by the sample time converts it to dbar per
@@ -1786,8 +1786,6 @@ namespace HWModules
         /// <param name="qRecord">SWModules QRecord containing the CTD input data</param>
         public void processMessage(QRecord qRecord)
         {
-            int valueAtPositionZero = 0;
-
             bool isPressureStuck = false;
             double parsedPressure = double.NaN;
 
@@ -1823,8 +1821,6 @@ namespace HWModules
                 }
                 else
                 {
-                    valueAtPositionZero = Array.IndexOf(qRecord.byteArray, 0);
-
                     returnedPTSRecord = parse2(qRecord.byteArray);
                     parsedPressure = returnedPTSRecord.pressure;
                     isPressureStuck = checkPressureIsStuck(parsedPressure);
