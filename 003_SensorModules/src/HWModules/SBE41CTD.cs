@@ -710,8 +710,7 @@ namespace HWModules
         public void powerUp()
         {
             EngrLogger.Comment("Powering Up CTD");
-            MotherBoard mb = MotherBoard.Instance;
-            mb.EnableChannelPower(MotherBoard.ChannelNames.CTDChannel);
+            MotherBoard.Instance.EnableChannelPower(MotherBoard.ChannelNames.CTDChannel);
         }
 
         /// <summary>
@@ -720,8 +719,7 @@ namespace HWModules
         public void powerDown()
         {
             EngrLogger.Comment("Powering Down CTD");
-            MotherBoard mb = MotherBoard.Instance;
-            mb.DisableChannelPower(MotherBoard.ChannelNames.CTDChannel);
+            MotherBoard.Instance.DisableChannelPower(MotherBoard.ChannelNames.CTDChannel);
         }
 
         /// <summary>
