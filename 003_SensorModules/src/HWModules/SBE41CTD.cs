@@ -744,7 +744,7 @@ namespace HWModules
         public void stopCommandModeTimer()
         {
             EngrLogger.Comment("CTD Stopping Command Mode Timer");
-            SBE41Timer.Change(-1, -1);
+            SBE41Timer.Change(Timeout.Infinite, Timeout.Infinite);
             commandModeTimerRunning = false;
         }
 
