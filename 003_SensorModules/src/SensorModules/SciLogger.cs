@@ -43,7 +43,7 @@ namespace SensorModules {
         static StringBuilder isusFileName = new StringBuilder(64);
         static StringBuilder duraFileName = new StringBuilder(64);
 //Delegate/console functions
-        static SendLineDelegate m;
+        static SendLineDelegate _sendConsoleLine;
         static CTD1 ctd1;
         static FLBB1 flbb1;
 
@@ -99,7 +99,7 @@ namespace SensorModules {
         static float postedCTDSalinity       = float.MaxValue;
         static DateTime postedCTDTimestamp   = new DateTime(2000,1,1);
 
-        static StringBuilder o;
+        static StringBuilder _currentState;
         static byte[] returnBytes = new byte[32];
 
         static TimeSpan isDoneStartTime = new TimeSpan();
@@ -108,16 +108,16 @@ namespace SensorModules {
 
 ////////////////////////////////////////////////////////////////////////////////
         public static event SendLineDelegate SendConsoleLine {
-                add { m = (SendLineDelegate)SendLineDelegate.Combine(m, value); }
-                remove { m = (SendLineDelegate)SendLineDelegate.Remove(m, value); }
+                add { _sendConsoleLine = (SendLineDelegate)SendLineDelegate.Combine(_sendConsoleLine, value); }
+                remove { _sendConsoleLine = (SendLineDelegate)SendLineDelegate.Remove(_sendConsoleLine, value); }
         }
 ////////////////////////////////////////////////////////////////////////////////
         public static StringBuilder CurrentState {
             get {
-                return o;
+                return _currentState;
             }
             set {
-                o = value;
+                _currentState = value;
             }
         }
 
