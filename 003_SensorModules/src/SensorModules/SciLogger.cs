@@ -938,44 +938,44 @@ namespace SensorModules {
         }
 ////////////////////////////////////////////////////////////////////////////////
         static double convertLatToDecDeg(string sLat) {
-            int j = 0;
-            double x = double.NaN;
+            int dotIndex = 0;
+            double decDeg = double.NaN;
             try {
-                j = sLat.IndexOf('.');
+                dotIndex = sLat.IndexOf('.');
                 // This parses ddmm.mmmm text: the two digits before the dot and everything after
                 // them are minutes, and anything in front is degrees. For example, "4807.038N"
                 // gives 48 + 07.038/60 = 48.1173 degrees. On a parse failure the result is NaN.
-                double decMinutes = double.Parse(sLat.Substring(j - 2, sLat.Length - j));
-                double wholeDegrees = double.Parse(sLat.Substring(0, j - 2));
-                x = wholeDegrees + decMinutes / 60.0;
+                double decMinutes = double.Parse(sLat.Substring(dotIndex - 2, sLat.Length - dotIndex));
+                double wholeDegrees = double.Parse(sLat.Substring(0, dotIndex - 2));
+                decDeg = wholeDegrees + decMinutes / 60.0;
                 // The hemisphere letter must be the last character; a trailing "S" makes the value
                 // negative.
                 if (sLat.Substring(sLat.Length - 1, 1) == "S")
-                    x = -1.0 * x;
+                    decDeg = -1.0 * decDeg;
             } catch {
-                x = double.NaN;
+                decDeg = double.NaN;
             }
 
-            return x;
+            return decDeg;
         }
 ////////////////////////////////////////////////////////////////////////////////
         static double convertLonToDecDeg(string sLon) {
-            int j = 0;
-            double x = double.NaN;
+            int dotIndex = 0;
+            double decDeg = double.NaN;
             try {
-                j = sLon.IndexOf('.');
+                dotIndex = sLon.IndexOf('.');
                 // This uses the same dddmm.mmmm split as latitude, for example "01131.000E" gives
                 // 11 + 31/60 = 11.5167. A trailing "W" makes the value negative.
-                double decMinutes = double.Parse(sLon.Substring(j - 2, sLon.Length - j));
-                double wholeDegrees = double.Parse(sLon.Substring(0, j - 2));
-                x = wholeDegrees + decMinutes / 60.0;
+                double decMinutes = double.Parse(sLon.Substring(dotIndex - 2, sLon.Length - dotIndex));
+                double wholeDegrees = double.Parse(sLon.Substring(0, dotIndex - 2));
+                decDeg = wholeDegrees + decMinutes / 60.0;
                 if (sLon.Substring(sLon.Length - 1, 1) == "W")
-                    x = -1.0 * x;               
+                    decDeg = -1.0 * decDeg;               
             } catch {
-                x = double.NaN;
+                decDeg = double.NaN;
             }
 
-            return x;
+            return decDeg;
         }
 
 ////////////////////////////////////////////////////////////////////////////////
