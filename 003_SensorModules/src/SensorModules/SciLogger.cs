@@ -835,8 +835,6 @@ namespace SensorModules {
             }
         }
         public static void printLastIsusDuraFiles() {
-            bool duraWasOpen = duraFileOpen;
-            bool isusWasOpen = isusFileOpen;
             closeDuraFile();
             closeIsusFile();
             StreamReader f = new StreamReader(duraFileName.ToString() );
@@ -905,9 +903,6 @@ namespace SensorModules {
         }
 ////////////////////////////////////////////////////////////////////////////////
         public static void updateLatLon(gpsUBlox.GPSPosition position) {
-            double posFixDD = double.NaN;
-            double posFixDDM = double.NaN;
-
             gpsPositionSB.Clear();
             gpsPositionSB.Append("# GPS fix obtained in (seconds) \t");
             gpsPositionSB.Append(position.gpsTTFF.ToString());
@@ -918,12 +913,10 @@ namespace SensorModules {
             gpsPositionSB.Append("Fix:");
             gpsPositionSB.Append((char)tab);
 
-            posFixDD = convertLonToDecDeg(position.lonSB.ToString());
-            gpsPositionSB.Append(posFixDD.ToString("f8"));
+            gpsPositionSB.Append(convertLonToDecDeg(position.lonSB.ToString()).ToString("f8"));
             gpsPositionSB.Append((char)tab);
 
-            posFixDDM = convertLatToDecDeg(position.latSB.ToString());
-            gpsPositionSB.Append(posFixDDM.ToString("f8"));
+            gpsPositionSB.Append(convertLatToDecDeg(position.latSB.ToString()).ToString("f8"));
             gpsPositionSB.Append((char)tab);
 
             gpsPositionSB.Append(position.cpfDateTimeOfFix.ToString("MM/dd/yyyy\tHH:mm:ss"));
@@ -1000,11 +993,10 @@ namespace SensorModules {
             else
                 startIndexToWrite = 0;
                 
-            int adjustIndexIfLineFeedAdded = startIndexToWrite;
-            if (adjustIndexIfLineFeedAdded == 1)
+            if (startIndexToWrite == 1)
                 length--;
 
-            isusFile.Write(recordByteArray, adjustIndexIfLineFeedAdded, length);
+            isusFile.Write(recordByteArray, startIndexToWrite, length);
         }
 ////////////////////////////////////////////////////////////////////////////////
         public static void writeToDuraFile(byte[] recordByteArray, int length = 0) {
@@ -1023,11 +1015,10 @@ namespace SensorModules {
             else
                 startIndexToWrite = 0;
                 
-            int adjustIndexIfLineFeedAdded = startIndexToWrite;
-            if (adjustIndexIfLineFeedAdded == 1)
+            if (startIndexToWrite == 1)
                 length--;
 
-            duraFile.Write(recordByteArray, adjustIndexIfLineFeedAdded, length);
+            duraFile.Write(recordByteArray, startIndexToWrite, length);
         }
 ////////////////////////////////////////////////////////////////////////////////
         public static void WriteErrorCount(uint errorCount, MSC.SampleMode mode) {
