@@ -168,7 +168,7 @@ namespace HWModules
                         // logged value is the backup clock's drift.
                         GPSminusRTCTimeSpan = pubx04DateTime - RealTimeClock.GetDateTime(); //calculate before setting time
                         RealTimeClock.SetDateTime(pubx04DateTime);  //synchronize the RTC module (for important time keeping for backup)
-                        DateTime rtcOut = RealTimeClock.GetDateTime();
+                        RealTimeClock.GetDateTime();
 
                         sbTemp.Clear();
                         sbTemp.Append(DateTime.Now.ToString("yyyy-MMM-ddTHH:mm:ssZ"));
@@ -561,7 +561,7 @@ namespace HWModules
             bool numberFound = false;  //key is to count back four from comma or null char for start, but inBytes may be shorter, so find range 
             // When the first byte is already zero, byteRange is 0 and the loop reads nothing, so
             // the result is -1.
-            if (Array.IndexOf(inBytes, (byte)'\0') > 3) byteRange = 4; else byteRange = Array.IndexOf(inBytes, (byte)'\0');
+            if (Array.IndexOf(inBytes, nullByte) > 3) byteRange = 4; else byteRange = Array.IndexOf(inBytes, nullByte);
 
             for (int i = byteRange-1; i > -1; i--)
             {
