@@ -176,9 +176,9 @@ namespace SensorModules
             _port = new NativeUART(id, QRecordType.MSC, new SWModules.ProcessMessage(ProcessMessage), portName, baudRate, parity,
                                    dataBits, stopBits, readTimeout, writeTimeout, useSTX, inSTX, (byte)0x0a);
 
-            ((SerialPort)_port).Open();
-            ((SerialPort)_port).DiscardInBuffer();
-            ((SerialPort)_port).DiscardOutBuffer();
+            _port.Open();
+            _port.DiscardInBuffer();
+            _port.DiscardOutBuffer();
 
             _outBytes = new byte[128];
             _outLength = 0;
@@ -229,16 +229,16 @@ namespace SensorModules
         {
             // This logs through UtfString, which overwrites _sbTemp.
             EngrLogger.writeToColumns("[MSC] TX: " + UtfString(_outBytes));
-            if (((SerialPort)_port).IsOpen)
+            if (_port.IsOpen)
             {
-                ((System.IO.Stream)_port).Write(_outBytes, 0, _outLength);
+                _port.Write(_outBytes, 0, _outLength);
             }
         }
 
         ~MSC()
         {
-            if (((SerialPort)_port).IsOpen)  // SerialPort base method
-                ((System.IO.Stream)_port).Close(); // Stream base method
+            if (_port.IsOpen)  // SerialPort base method
+                _port.Close(); // Stream base method
         }
 
         #region Private_Methods
@@ -1073,8 +1073,8 @@ namespace SensorModules
         {
             EngrLogger.writeToColumns("[MSC] Powering up MSC");
             motherboard.EnableChannelPower(MotherBoard.ChannelNames.MSCChannel);
-            ((SerialPort)_port).DiscardInBuffer();
-            ((SerialPort)_port).DiscardOutBuffer();
+            _port.DiscardInBuffer();
+            _port.DiscardOutBuffer();
         }
 
         /// <summary>
