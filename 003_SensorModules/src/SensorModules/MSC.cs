@@ -584,8 +584,7 @@ namespace SensorModules
         {
             // This method always returns false, so error-count replies are never acknowledged from
             // here.
-            ResponseCode choice = code;
-            switch (choice)
+            switch (code)
             {
                 case ResponseCode.Ack:
                     if (Utils.getField(bytes, comma, 2, ref _parseBuff) > 0)
@@ -2248,8 +2247,7 @@ namespace SensorModules
                 case WfrState.Pending:
                     break;
                 case WfrState.Success:
-                    bool cond = (_lastResponse == ResponseCode.Ack);
-                    if (cond)
+                    if (_lastResponse == ResponseCode.Ack)
                     {
                         sequence++;
                         retValue = 0;
