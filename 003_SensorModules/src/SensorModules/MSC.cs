@@ -1387,7 +1387,7 @@ namespace SensorModules
         /// </summary>
         private void AddComma()
         {
-            _outBytes[_outLength++] = (byte)',';
+            _outBytes[_outLength++] = comma;
         }
 
         private void AddField(short value)
@@ -1638,7 +1638,7 @@ namespace SensorModules
                     case 0:
                         // Only wake failures use up attempts. Ten failed wakes end the sample with
                         // -1.
-                        _remainingAttempts = 10;
+                        _remainingAttempts = MaxAttempts;
                         _sampleT1T2Sequence = 1;
                         goto case 1;
                     case 1:
@@ -1696,7 +1696,7 @@ namespace SensorModules
                 switch (_sampleSequence)
                 {
                     case 0:
-                        _remainingAttempts = 10;
+                        _remainingAttempts = MaxAttempts;
                         _sampleSequence = 2;
                         goto case 2;
                     case 1:
@@ -1803,7 +1803,7 @@ namespace SensorModules
             {
                 case 0:
                     _configSequence++;
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     goto case 1;
                 case 1:
                     state = WaitForResponse(Wake, _wfrTimeout);
@@ -1822,7 +1822,7 @@ namespace SensorModules
                     _configSequence = 4;
                     goto case 4;
                 case 3:
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     state = WaitForResponse(SetRTC, _wfLongTimeout);
                     return CheckStateAndAdvance(state, ref _configSequence);
 
@@ -1944,7 +1944,7 @@ namespace SensorModules
             switch (_dlSequence)
             {
                 case 0:
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _dlSequence++;
                     goto case 1;
                 case 1:
@@ -2037,7 +2037,7 @@ namespace SensorModules
             switch (_ctdSequence)
             {
                 case 0:
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _ctdSequence++;
                     goto case 1;
                 case 1:
@@ -2080,7 +2080,7 @@ namespace SensorModules
             switch (_simpleSequence)
             {
                 case 0:
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _simpleSequence++;
                     goto case 1;
                 case 1:
@@ -2122,7 +2122,7 @@ namespace SensorModules
             switch (_spectraSequence)
             {
                 case 0:
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _spectraSequence++;
                     goto case 1;
                 case 1:
@@ -2156,7 +2156,7 @@ namespace SensorModules
             switch (_fitSequence)
             {
                 case 0:
-                    _remainingAttempts = 10;
+                    _remainingAttempts = MaxAttempts;
                     _fitSequence++;
                     goto case 1;
                 case 1:
