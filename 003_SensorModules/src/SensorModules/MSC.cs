@@ -91,7 +91,7 @@ namespace SensorModules
         private static readonly byte comma = (byte)',';
 
         // Temporary Variables
-        private int _pHandN3ModeNum = -1;
+        private int _pHandN3Sequence = -1;
         private int _T1T2SampleState = -1;
         private short _dlSequence = -1;
         private short _sampleSequence;
@@ -1450,9 +1450,9 @@ namespace SensorModules
         {
             // A second start while a run is active is ignored. ResetSequencers is the only way to
             // abandon a run.
-            if (_pHandN3ModeNum >= 0) return;
+            if (_pHandN3Sequence >= 0) return;
 
-            _pHandN3ModeNum = 0;
+            _pHandN3Sequence = 0;
             _wfrState = WfrState.Start;
 
             EngrLogger.writeToColumns("Starting PH and NO3 sample sequence");
@@ -1551,54 +1551,54 @@ namespace SensorModules
         {
             try
             {
-                if (_pHandN3ModeNum < 0) return -1;
+                if (_pHandN3Sequence < 0) return -1;
 
-                switch (_pHandN3ModeNum)
+                switch (_pHandN3Sequence)
                 {
                     case 0:
                         EngrLogger.writeToColumns("[MSC] Starting ISUS sample");
-                        ++_pHandN3ModeNum;
+                        ++_pHandN3Sequence;
                         goto case 1;
                     case 1:
                         // Send the CTD Values
                         int retStatus = SequenceSendCtdValues();
                         if (retStatus == 0)
                             break;
-                        if (retStatus == 1) { ++_pHandN3ModeNum; }
+                        if (retStatus == 1) { ++_pHandN3Sequence; }
                         else goto default;
                         goto case 2;
                     case 2:
                         retStatus = SequenceSample(SampleMode.ISUS);
                         if (retStatus == 0)
                             break;
-                        if (retStatus == 1) { ++_pHandN3ModeNum; }
+                        if (retStatus == 1) { ++_pHandN3Sequence; }
                         else goto default;
                         goto case 3;
                     case 3:
                         EngrLogger.writeToColumns("[MSC] Starting pH sample");
-                        ++_pHandN3ModeNum;
+                        ++_pHandN3Sequence;
                         goto case 4;
                     case 4:
                         retStatus = SequenceSample(SampleMode.DuraFET);
                         if (retStatus == 0)
                             break;
-                        if (retStatus == 1) { ++_pHandN3ModeNum; }
+                        if (retStatus == 1) { ++_pHandN3Sequence; }
                         else goto default;
                         goto case 5;
                     case 5:
-                        _pHandN3ModeNum = -1;
+                        _pHandN3Sequence = -1;
                         return 1;
 
                     default:
-                        EngrLogger.writeToColumns("[MSC] [ERROR] Failed sample sequence, sequence value: " + _pHandN3ModeNum);
-                        _pHandN3ModeNum = -1;
+                        EngrLogger.writeToColumns("[MSC] [ERROR] Failed sample sequence, sequence value: " + _pHandN3Sequence);
+                        _pHandN3Sequence = -1;
                         return -1;
                 }
             }
             catch (Exception ex)
             {
                 _sampleSequence = -1;
-                _pHandN3ModeNum = -1;
+                _pHandN3Sequence = -1;
                 EngrLogger.writeToColumns("[MSC] SequencePHandN3 critical failure" + ex);
                 return -1;
             }
@@ -1756,7 +1756,7 @@ namespace SensorModules
             _fitSequence = -1;
             _sampleSequence = -1;
             _sampleT1T2Sequence = -1;
-            _pHandN3ModeNum = -1;
+            _pHandN3Sequence = -1;
             _simpleSequence = -1;
             // _spectraSequence and _T1T2SampleState are not cleared here.
             _wfrState = WfrState.Start;
