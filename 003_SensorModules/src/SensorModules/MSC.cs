@@ -411,68 +411,68 @@ namespace SensorModules
         /// <summary>
         /// This Function returns a boolean if we need to Ack the Message
         /// </summary>
-        /// <param name="p"></param>
+        /// <param name="bytes"></param>
         /// <param name="code"></param>
         /// <param name="command"></param>
         /// <returns></returns>
-        private bool ProcessResponse(byte[] p, ResponseCode code, ResponseCmd command)
+        private bool ProcessResponse(byte[] bytes, ResponseCode code, ResponseCmd command)
         {
             switch (command)
             {
                 case ResponseCmd.ErrorCounter:
-                    return ProcessErrorCounterResponse(p, code);
+                    return ProcessErrorCounterResponse(bytes, code);
 
                 case ResponseCmd.PowerCounter:
-                    return ProcessPowerCounterResponse(p, code);
+                    return ProcessPowerCounterResponse(bytes, code);
 
                 case ResponseCmd.SampleCounter:
-                    return ProcessSampleCounterResponse(p, code);
+                    return ProcessSampleCounterResponse(bytes, code);
 
                 case ResponseCmd.TimeOfLastSample:
-                    return ProcessTimeOfLastSampleCollection(p, code);
+                    return ProcessTimeOfLastSampleCollection(bytes, code);
 
                 case ResponseCmd.MscSensorConfig:
-                    return ProcessMscSensorConfiguration(p, code);
+                    return ProcessMscSensorConfiguration(bytes, code);
 
                 case ResponseCmd.TakeSample:
-                    return ProcessTakeSample(p, code);
+                    return ProcessTakeSample(bytes, code);
 
                 case ResponseCmd.TakeSampleDat:
-                    return ProcessTakeSampleDat(p, code);
+                    return ProcessTakeSampleDat(bytes, code);
 
                 case ResponseCmd.SendLast:
-                    return ProcessSendLast(p, code);
+                    return ProcessSendLast(bytes, code);
 
                 case ResponseCmd.SendLastData:
-                    return ProcessSendLastData(p, code);
+                    return ProcessSendLastData(bytes, code);
 
                 case ResponseCmd.Rtc:
-                    return ProcessRtc(p, code);
+                    return ProcessRtc(bytes, code);
 
                 case ResponseCmd.Ctd:
-                    return ProcessCtd(p, code);
+                    return ProcessCtd(bytes, code);
 
                 case ResponseCmd.Fit:
-                    return ProcessFit(p, code);
+                    return ProcessFit(bytes, code);
 
                 case ResponseCmd.Spectra:
-                    return ProcessSpectra(p, code);
+                    return ProcessSpectra(bytes, code);
 
                 case ResponseCmd.Bake:
-                    return ProcessBake(p, code);
+                    return ProcessBake(bytes, code);
 
                 case ResponseCmd.SendError:
-                    return ProcessSendError(p, code);
+                    return ProcessSendError(bytes, code);
 
                 case ResponseCmd.Mode:
-                    return ProcessMode(p, code);
+                    return ProcessMode(bytes, code);
 
                 default:
                     return false;
             }
         }
 
-        private bool ProcessTakeSampleDat(byte[] p, ResponseCode code)
+        private bool ProcessTakeSampleDat(byte[] bytes, ResponseCode code)
         {
             switch (code)
             {
