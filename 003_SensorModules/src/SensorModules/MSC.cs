@@ -45,7 +45,7 @@ namespace SensorModules
         private static readonly byte[] CmdT1 = new byte[] { 84, 49 };
         private static readonly byte[] CmdT2 = new byte[] { 84, 50 };
         private static readonly byte[] CmdT3 = new byte[] { 84, 51 };
-        private static readonly byte[] CR = new byte[] { 0x0a };
+        private static readonly byte[] LF = new byte[] { 0x0a };
 
         private const byte CmdWake = 87;
         private const byte CmdIsusDuraConfig = 67;
