@@ -84,7 +84,7 @@ namespace SensorModules
             int readTimeout, int writeTimeout, bool useSTX, byte STX)
         {
             // Received records arrive through processMessage.
-            IOPort = new NativeUART(id, default(QRecordType), new ProcessMessage(processMessage), portName, baudRate, parity,
+            IOPort = new NativeUART(id, QRecordType.Optode, new ProcessMessage(processMessage), portName, baudRate, parity,
                 dataBits, stopBits, readTimeout, writeTimeout, useSTX, STX, 10);
         }
 
