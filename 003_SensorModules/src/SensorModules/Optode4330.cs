@@ -292,7 +292,7 @@ namespace SensorModules
         {
             EngrLogger.writeToColumns(doSampleHeader);
             Array.Clear(txBytes, 0, txBytes.Length);
-            Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd.ToString()), txBytes, doSampleCmd.Length);
+            Array.Copy(Encoding.UTF8.GetBytes(doSampleCmd), txBytes, doSampleCmd.Length);
             IOPort.Write(txBytes, 0, doSampleCmd.Length);
         }
 
