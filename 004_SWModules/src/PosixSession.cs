@@ -310,14 +310,14 @@ namespace SWModules
 
       while (true)
       {
-        int tmp;
+        int rxByte;
         // err counts every read that returns nothing and is never reset, so the limit is on total
         // failed reads within this call, not consecutive ones.
-        if ((tmp = Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)
+        if ((rxByte = Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)
         {
           // Only the low 7 bits are kept, so a set high bit (such as a parity bit) cannot stop the
           // prompt text from matching.
-          buff[buffl++] = (byte)(tmp & 0x7f);
+          buff[buffl++] = (byte)(rxByte & 0x7f);
           rxb.Append(SafeEncoding.GetChars(buff, buffl - 1, 1));
         }
         else
@@ -381,10 +381,10 @@ namespace SWModules
 
       while (true)
       {
-        int tmp, i;
-        if ((tmp = Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)
+        int rxByte, i;
+        if ((rxByte = Zmodem.Zmodem.readline(sp, READTIMEOUT)) > 0)
         {
-          buff[buffl++] = (byte)(tmp & 0x7f);
+          buff[buffl++] = (byte)(rxByte & 0x7f);
           rxb.Append(SafeEncoding.GetChars(buff, buffl - 1, 1));
           Debug.Print(rxb.ToString());
         }
