@@ -8,7 +8,7 @@ namespace USB_MSC {
         internal static System.Resources.ResourceManager ResourceManager {
             get {
                 // Created on first access and reused afterward.
-                if ((object)(manager) == null) {
+                if (manager == null) {
                     manager = new System.Resources.ResourceManager("USB_MSC.Resources", typeof(Resources).Assembly);
                 }
                 return manager;
